@@ -1,0 +1,44 @@
+namespace Sitecore.ChangesTracker.Archiving
+{
+    using System;
+
+    public partial class ChangeTrackerArchive 
+    {
+        /// <summary>
+        /// Ordered by severity: callers compare with &lt; and &gt;=, so keep the order.
+        /// </summary>
+        public enum ChangesLevel
+        {
+            
+            Ok,
+            Changed,
+            CriticalCanges,
+            NoTemplate,            
+            Undefined,
+        }
+
+        public class EntryState
+        {
+            private ChangesLevel cahnges;
+
+            /// <summary>
+            /// The audit point that showed the difference; empty when none applies.
+            /// </summary>
+            private Guid controlPointId;
+
+            public EntryState(ChangesLevel level, Guid id)
+            {
+                this.cahnges = level;
+                this.controlPointId = id;
+            }
+            public ChangesLevel Cahnges
+            {
+                get { return this.cahnges; }
+            }
+            public Guid ControlPointId
+            {
+                get { return this.controlPointId; }
+            }
+        }
+    }
+}
