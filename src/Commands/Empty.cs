@@ -6,7 +6,6 @@ namespace Sitecore.ChangesTracker.Commands
     using Sitecore.Shell.Framework.Commands;
     using Sitecore.Web;
     using Sitecore.Web.UI;
-    using Sitecore.Web.UI.Controls;
     using Sitecore.Web.UI.Sheer;
     using Sitecore.Web.UI.XamlSharp.Continuations;
 
@@ -46,7 +45,7 @@ namespace Sitecore.ChangesTracker.Commands
                     var query = new Sitecore.Data.Archiving.ArchiveQuery();
                     // Limits removal to entries that came from the current content database.
                     query.OriginalLocation = Context.ContentDatabase.Name + @":%";
-                    Assert.IsNotNull(archive, typeof(Archive));
+                    Assert.IsNotNull(archive, typeof(Sitecore.Data.Archiving.Archive));
 
                     // Non-administrators only remove entries they archived themselves.
                     // Administrators remove all matching entries.

@@ -75,7 +75,7 @@ namespace Sitecore.ChangesTracker.Commands
                 {
                     var archive = Data.Archiving.ArchiveManager.Providers["changetracker"].GetArchive(args.Parameters["archivename"], Context.ContentDatabase);
 
-                    Assert.IsNotNull(archive, typeof(Archive));
+                    Assert.IsNotNull(archive, typeof(Sitecore.Data.Archiving.Archive));
 
                     ListString list = new ListString(args.Parameters["item"]);
 
@@ -101,7 +101,7 @@ namespace Sitecore.ChangesTracker.Commands
             if (items.Count == 1)
             {
                 var archive = Data.Archiving.ArchiveManager.Providers["changetracker"].GetArchive(args.Parameters["archivename"], Context.ContentDatabase);
-                Assert.IsNotNull(archive, typeof(Archive));
+                Assert.IsNotNull(archive, typeof(Sitecore.Data.Archiving.Archive));
                 var archiveQuery = new Data.Archiving.ArchiveQuery {ArchivalId = new Guid(items[0])};
 
                 var entry = archive.GetEntries(archiveQuery, 0, 1).FirstOrDefault();

@@ -8,7 +8,6 @@ using Sitecore.Shell.Framework;
 using Sitecore.Shell.Framework.Commands;
 using Sitecore.Web;
 using Sitecore.Web.UI;
-using Sitecore.Web.UI.Controls;
 using Sitecore.Web.UI.HtmlControls;
 
 namespace Sitecore.ChangesTracker.Commands

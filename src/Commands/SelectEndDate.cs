@@ -2,7 +2,6 @@ using System;
 using Sitecore.Applications.WebEdit.Dialogs.DateSelector;
 using Sitecore.Diagnostics;
 using Sitecore.Shell.Framework.Commands;
-using Sitecore.Tasks;
 using Sitecore.Web;
 using Sitecore.Web.UI.Sheer;
 using Sitecore.Web.UI.WebControls;

@@ -3,7 +3,6 @@ using Sitecore;
 using Sitecore.Configuration;
 using Sitecore.Data.Archiving;
 using Sitecore.Diagnostics;
-using Sitecore.Tasks;
 using Sitecore.ChangesTracker;
 using Sitecore.ChangesTracker.Archiving;
 

@@ -9,7 +9,6 @@ namespace Sitecore.ChangesTracker.UI
     using Sitecore.Diagnostics;
     using Sitecore.Globalization;
     using Sitecore.Shell.Applications.ContentEditor;
-    using Sitecore.Shell.Applications.ContentManager.Editor;
     using Sitecore.Web.UI.HtmlControls;
     using Sitecore.Web.UI.WebControls;
     using Sitecore.ChangesTracker.Archiving;

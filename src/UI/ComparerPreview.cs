@@ -19,10 +19,7 @@ namespace Sitecore.ChangesTracker.UI
   using Sitecore.ChangesTracker.Archiving;
   using Sitecore.Data.Items;
   using Editor = Sitecore.Shell.Applications.ContentManager.Editor;
-  using Sitecore.Shell.Applications.ContentEditor.NestedControls;
     using Sitecore.Data;
-    using Sitecore.Shell.Applications.ContentEditor.Galleries;
-    using Sitecore.Text.Parsers;
     using Sitecore.Web.UI.WebControls;
     using System.Web.UI.WebControls;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Web;
 using System.Web.UI;
-using ComponentArt.Web.UI;
 using Sitecore.Collections;
 using Sitecore.Configuration;
 using Sitecore.Data;

@@ -12,9 +12,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Sitecore.Data;
 
-using ComponentArt.Web.UI;
-using Sitecore.ChangesTracker.Config;
-using Sitecore.Data.Query;
 
 namespace Sitecore.ChangesTracker.UI {
   /// <summary>

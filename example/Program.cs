@@ -1,0 +1,153 @@
+// The example: does the host's part. It starts the host stand-in on a fresh data folder, signs a
+// user in, then reads host actions from standard input, one a line, and prints what comes back.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Sitecore;
+using Sitecore.Data;
+using Sitecore.Data.Items;
+using Sitecore.Data.Managers;
+using Sitecore.Diagnostics;
+using Sitecore.Globalization;
+using Sitecore.Hosting;
+using Sitecore.Web.UI.Sheer;
+
+internal static class Program
+{
+    private static Database Master { get { return Context.ContentDatabase; } }
+
+    private static int Main(string[] args)
+    {
+        string dataFolder = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "changestracker-" + Guid.NewGuid().ToString("N"));
+        if (Directory.Exists(dataFolder)) Directory.Delete(dataFolder, true);
+        Host.Start(dataFolder);
+        Host.SignIn("sitecore\\admin", true);
+        Console.WriteLine("data folder: " + dataFolder + "; signed in as sitecore\\admin");
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            var words = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
+            if (words.Count == 0 || words[0].StartsWith("#")) continue;
+            Console.WriteLine("> " + line);
+            try
+            {
+                Run(words[0], words.Skip(1).ToList());
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("error: " + e.GetType().Name + ": " + e.Message);
+            }
+
+            foreach (string output in SheerResponse.Output.Concat(Log.Lines)) Console.WriteLine("  " + output);
+            SheerResponse.Output.Clear();
+            Log.Lines.Clear();
+        }
+
+        return 0;
+    }
+
+    private static void Run(string action, List<string> args)
+    {
+        switch (action)
+        {
+            case "user":
+                Host.SignIn(args[0], args.Contains("admin"), args.Where(a => a.StartsWith("role=")).Select(a => a.Substring(5)).ToArray());
+                Console.WriteLine("  signed in as " + Context.User.Name);
+                break;
+            case "create":
+                Item parent = Get(Path.GetDirectoryName(args[0]).Replace('\\', '/'));
+                Item template = args[1].StartsWith("/") ? Master.GetItem(args[1]) : Master.GetItem("/sitecore/templates/System/Templates/" + args[1]);
+                if (template == null) throw new ArgumentException("no template " + args[1]);
+                Item created = parent.Add(Path.GetFileName(args[0]), new TemplateItem(template));
+                if (args.Count > 2) Edit(created, args.Skip(2));
+                Show(Master.GetItem(created.ID));
+                break;
+            case "edit":
+                string language = Option(args, "lang"), version = Option(args, "version");
+                Item item = Master.Items[args[0], language == null ? Context.ContentLanguage : Language.Parse(language), version == null ? Sitecore.Data.Version.Latest : Sitecore.Data.Version.Parse(version)];
+                if (item == null) throw new ArgumentException("no item " + args[0]);
+                Edit(item, args.Skip(1).Where(a => !a.StartsWith("lang=") && !a.StartsWith("version=")));
+                break;
+            case "rename":
+                Item renamed = Get(args[0]);
+                renamed.Editing.BeginEdit();
+                renamed.Name = args[1];
+                renamed.Editing.EndEdit();
+                Console.WriteLine("  " + renamed.Paths.Path);
+                break;
+            case "move":
+                Item moved = Get(args[0]);
+                moved.MoveTo(Get(args[1]));
+                Console.WriteLine("  " + Master.GetItem(moved.ID).Paths.Path);
+                break;
+            case "delete":
+                Get(args[0]).Delete();
+                Console.WriteLine("  deleted " + args[0]);
+                break;
+            case "show":
+                Show(Get(args[0]));
+                break;
+            default:
+                throw new ArgumentException("unknown action " + action);
+        }
+    }
+
+    private static string Option(List<string> args, string name)
+    {
+        string arg = args.FirstOrDefault(a => a.StartsWith(name + "="));
+        return arg == null ? null : arg.Substring(name.Length + 1);
+    }
+
+    private static Item Get(string pathOrId)
+    {
+        Item item = Master.GetItem(pathOrId);
+        if (item == null) throw new ArgumentException("no item " + pathOrId);
+        return item;
+    }
+
+    private static void Edit(Item item, IEnumerable<string> assignments)
+    {
+        item.Editing.BeginEdit();
+        foreach (string assignment in assignments)
+        {
+            int eq = assignment.IndexOf('=');
+            var field = item.Fields[assignment.Substring(0, eq)];
+            if (field == null) throw new ArgumentException("no field " + assignment.Substring(0, eq) + " in the template of " + item.Paths.Path);
+            field.Value = assignment.Substring(eq + 1);
+        }
+
+        item.Editing.EndEdit();
+        Console.WriteLine("  saved " + item.Paths.Path + " (" + item.Language + " #" + item.Version + ")");
+    }
+
+    /// <summary>Prints the item as the host reads it back: each field's values by language and version.</summary>
+    private static void Show(Item item)
+    {
+        Console.WriteLine("  " + item.Paths.Path + " " + item.ID + " template=" + (item.Template == null ? item.TemplateID.ToString() : item.Template.Name));
+        var template = TemplateManager.GetTemplate(item.TemplateID, item.Database);
+        foreach (var field in template == null ? new Sitecore.Data.Templates.TemplateField[0] : template.GetAllFields())
+        {
+            if (field.IsShared)
+            {
+                Print("shared", field.Name, item.Fields[field.ID].GetValue(false, false));
+                continue;
+            }
+
+            foreach (Language language in item.Languages)
+            {
+                Item inLanguage = item.Database.GetItem(item.ID, language, Sitecore.Data.Version.Latest);
+                if (field.IsUnversioned) Print(language.Name, field.Name, inLanguage.Fields[field.ID].GetValue(false, false));
+                else foreach (Item version in inLanguage.Versions.GetVersions()) Print(language.Name + " #" + version.Version, field.Name, version.Fields[field.ID].GetValue(false, false));
+            }
+        }
+
+        foreach (Item child in item.Children) Console.WriteLine("    child: " + child.Name);
+    }
+
+    private static void Print(string where, string name, string value)
+    {
+        if (value != null) Console.WriteLine("    [" + where + "] " + name + " = " + value);
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using Sitecore;
+using Sitecore.Data;
+using Sitecore.Data.Items;
+using Sitecore.Hosting;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Sitecore.ChangesTracker.Tests
+{
+    /// <summary>Starts the host stand-in on a fresh data folder with a page template of three fields.</summary>
+    public abstract class HostFixture
+    {
+        protected HostFixture()
+        {
+            Host.Start(Path.Combine(Path.GetTempPath(), "ct-tests-" + Guid.NewGuid().ToString("N")));
+            Host.SignIn("sitecore\\editor", false);
+            Item templates = Master.GetItem("/sitecore/templates");
+            PageTemplate = Create(templates, "Page", TemplateIDs.Template);
+            Item section = Create(PageTemplate, "Data", TemplateIDs.TemplateSection);
+            Create(section, "Title", TemplateIDs.TemplateField, "Shared=1");
+            Create(section, "Summary", TemplateIDs.TemplateField, "Unversioned=1");
+            Create(section, "Body", TemplateIDs.TemplateField);
+            Content = Master.GetItem("/sitecore/content");
+        }
+
+        protected Database Master { get { return Context.ContentDatabase; } }
+
+        protected Item PageTemplate { get; private set; }
+
+        protected Item Content { get; private set; }
+
+        protected Item Create(Item parent, string name, ID template, params string[] values)
+        {
+            Item item = parent.Add(name, new TemplateItem(Master.GetItem(template)));
+            Edit(item, values);
+            return Master.GetItem(item.ID);
+        }
+
+        protected static void Edit(Item item, params string[] values)
+        {
+            item.Editing.BeginEdit();
+            foreach (string value in values)
+            {
+                item.Fields[value.Split('=')[0]].Value = value.Split('=')[1];
+            }
+            item.Editing.EndEdit();
+        }
+    }
+}
