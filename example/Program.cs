@@ -5,13 +5,17 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Collections.Specialized;
 using Sitecore;
+using Sitecore.Configuration;
 using Sitecore.Data;
 using Sitecore.Data.Items;
 using Sitecore.Data.Managers;
 using Sitecore.Diagnostics;
 using Sitecore.Globalization;
 using Sitecore.Hosting;
+using Sitecore.Shell.Framework.Commands;
+using Sitecore.Web;
 using Sitecore.Web.UI.Sheer;
 
 internal static class Program
@@ -89,8 +93,50 @@ internal static class Program
             case "show":
                 Show(Get(args[0]));
                 break;
+            case "invoke":
+                Invoke(string.Join(" ", args));
+                break;
+            case "answer":
+                ClientPipelineArgs.Answer(string.Join(" ", args));
+                break;
+            case "archive":
+                PrintArchive(args.Count > 0 ? Factory.GetDatabase(args[0]) : Master);
+                break;
             default:
                 throw new ArgumentException("unknown action " + action);
+        }
+    }
+
+    /// <summary>
+    /// A click: the command of that name runs with the click's arguments as parameters and query
+    /// string; an item path among them stands for the item's id, as the host's pages hand ids.
+    /// </summary>
+    private static void Invoke(string click)
+    {
+        Message message = Message.Parse(click);
+        Command command = CommandManager.GetCommand(message.Name);
+        if (command == null) throw new ArgumentException("no command " + message.Name);
+        foreach (string key in message.Arguments.AllKeys.Where(k => message.Arguments[k].StartsWith("/sitecore/")))
+        {
+            message.Arguments[key] = Get(message.Arguments[key]).ID.ToString();
+        }
+
+        WebUtil.QueryString = new NameValueCollection(message.Arguments);
+        var context = new CommandContext();
+        context.Parameters.Add(message.Arguments);
+        command.Execute(context);
+    }
+
+    /// <summary>Prints the rows of the database's Archive table, oldest first.</summary>
+    private static void PrintArchive(Database database)
+    {
+        var api = database.DataApi;
+        using (var reader = api.CreateReader("SELECT {0}ArchivalId{1}, {0}ArchiveDate{1}, {0}Name{1}, {0}ArchivedBy{1}, {0}OriginalLocation{1} FROM {0}Archive{1} ORDER BY {0}ArchiveDate{1}"))
+        {
+            while (reader.Read())
+            {
+                Console.WriteLine("  " + api.GetGuid(0, reader) + " " + api.GetDateTime(1, reader).ToString("s") + " " + api.GetString(2, reader) + " by " + api.GetString(3, reader) + " at " + api.GetString(4, reader));
+            }
         }
     }
 

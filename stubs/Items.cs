@@ -376,9 +376,17 @@ namespace Sitecore.Data.Managers
     {
         public static Template GetTemplate(ID templateId, Database database) { return database.Engines.TemplateEngine.GetTemplate(templateId); }
 
-        public static bool IsTemplate(Item item) { return item.TemplateID == TemplateIDs.Template; }
+        public static bool IsTemplate(Item item)
+        {
+            Sitecore.Diagnostics.Assert.ArgumentNotNull(item, "item");
+            return item.TemplateID == TemplateIDs.Template;
+        }
 
-        public static bool IsTemplatePart(Item item) { return item.TemplateID == TemplateIDs.TemplateSection || item.TemplateID == TemplateIDs.TemplateField; }
+        public static bool IsTemplatePart(Item item)
+        {
+            Sitecore.Diagnostics.Assert.ArgumentNotNull(item, "item");
+            return item.TemplateID == TemplateIDs.TemplateSection || item.TemplateID == TemplateIDs.TemplateField;
+        }
 
         /// <summary>The field of the template or of one of its base templates, or null.</summary>
         public static TemplateField GetTemplateField(ID fieldId, ID templateId, Database database)

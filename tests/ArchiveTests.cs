@@ -1,6 +1,5 @@
 using System;
 using Sitecore.ChangesTracker.Archiving;
-using Sitecore.Data.Archiving;
 using Sitecore.Data.Items;
 using Xunit;
 
@@ -8,11 +7,6 @@ namespace Sitecore.ChangesTracker.Tests
 {
     public class ArchiveTests : HostFixture
     {
-        private ChangeTrackerArchive Archive
-        {
-            get { return (ChangeTrackerArchive)ArchiveManager.Providers["changetracker"].GetArchive("changetracker", Master); }
-        }
-
         [Fact]
         public void RestoreBringsBackNameParentAndFieldValues()
         {

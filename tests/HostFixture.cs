@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
-using Sitecore;
+using System.Linq;
+using Sitecore.ChangesTracker.Archiving;
+using Sitecore.Data.Archiving;
 using Sitecore.Data;
 using Sitecore.Data.Items;
 using Sitecore.Hosting;
@@ -27,6 +30,16 @@ namespace Sitecore.ChangesTracker.Tests
         }
 
         protected Database Master { get { return Context.ContentDatabase; } }
+
+        protected ChangeTrackerArchive Archive
+        {
+            get { return (ChangeTrackerArchive)ArchiveManager.Providers["changetracker"].GetArchive("changetracker", Master); }
+        }
+
+        protected List<ChangeTrackerArchiveEntry> Entries(ID itemId)
+        {
+            return Archive.GetEntries(new ArchiveQuery { ItemId = itemId }, 0, int.MaxValue).Cast<ChangeTrackerArchiveEntry>().ToList();
+        }
 
         protected Item PageTemplate { get; private set; }
 
