@@ -20,12 +20,13 @@ using Sitecore.Web.UI.Sheer;
 
 internal static class Program
 {
+    private static readonly List<Guid> archiveRows = new List<Guid>();
+
     private static Database Master { get { return Context.ContentDatabase; } }
 
     private static int Main(string[] args)
     {
         string dataFolder = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "changestracker-" + Guid.NewGuid().ToString("N"));
-        if (Directory.Exists(dataFolder)) Directory.Delete(dataFolder, true);
         Host.Start(dataFolder);
         Host.SignIn("sitecore\\admin", true);
         Console.WriteLine("data folder: " + dataFolder + "; signed in as sitecore\\admin");
@@ -99,6 +100,12 @@ internal static class Program
             case "answer":
                 ClientPipelineArgs.Answer(string.Join(" ", args));
                 break;
+            case "session":
+                foreach (var value in WebUtil.Session) Console.WriteLine("  " + value.Key + " = " + (value.Value is DateTime ? ((DateTime)value.Value).ToString("s") : value.Value));
+                break;
+            case "task":
+                Console.WriteLine("  ran " + Host.RunAgents() + " scheduled agent(s)");
+                break;
             case "archive":
                 PrintArchive(args.Count > 0 ? Factory.GetDatabase(args[0]) : Master);
                 break;
@@ -109,16 +116,19 @@ internal static class Program
 
     /// <summary>
     /// A click: the command of that name runs with the click's arguments as parameters and query
-    /// string; an item path among them stands for the item's id, as the host's pages hand ids.
+    /// string; an item path among them stands for the item's id, as the host's pages hand ids, and
+    /// "#N" (or "#N|#M") for the archival id of row N of the last archive listing.
     /// </summary>
     private static void Invoke(string click)
     {
         Message message = Message.Parse(click);
         Command command = CommandManager.GetCommand(message.Name);
         if (command == null) throw new ArgumentException("no command " + message.Name);
-        foreach (string key in message.Arguments.AllKeys.Where(k => message.Arguments[k].StartsWith("/sitecore/")))
+        foreach (string key in message.Arguments.AllKeys)
         {
-            message.Arguments[key] = Get(message.Arguments[key]).ID.ToString();
+            string value = message.Arguments[key];
+            if (value.StartsWith("/sitecore/")) message.Arguments[key] = Get(value).ID.ToString();
+            if (value.StartsWith("#")) message.Arguments[key] = string.Join("|", value.Split('|').Select(n => archiveRows[int.Parse(n.TrimStart('#')) - 1].ToString()));
         }
 
         WebUtil.QueryString = new NameValueCollection(message.Arguments);
@@ -131,11 +141,13 @@ internal static class Program
     private static void PrintArchive(Database database)
     {
         var api = database.DataApi;
+        archiveRows.Clear();
         using (var reader = api.CreateReader("SELECT {0}ArchivalId{1}, {0}ArchiveDate{1}, {0}Name{1}, {0}ArchivedBy{1}, {0}OriginalLocation{1} FROM {0}Archive{1} ORDER BY {0}ArchiveDate{1}"))
         {
             while (reader.Read())
             {
-                Console.WriteLine("  " + api.GetGuid(0, reader) + " " + api.GetDateTime(1, reader).ToString("s") + " " + api.GetString(2, reader) + " by " + api.GetString(3, reader) + " at " + api.GetString(4, reader));
+                archiveRows.Add(api.GetGuid(0, reader));
+                Console.WriteLine("  #" + archiveRows.Count + " " + api.GetDateTime(1, reader).ToString("s") + " " + api.GetString(2, reader) + " by " + api.GetString(3, reader) + " at " + api.GetString(4, reader));
             }
         }
     }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using Sitecore.Configuration;
 using Sitecore.Data;
 using Sitecore.Data.Items;
@@ -45,6 +46,19 @@ namespace Sitecore.Hosting
             Log.Lines.Clear();
             Context.ContentDatabase = null;
             Context.User = null;
+        }
+
+        /// <summary>Runs each agent of the scheduling section: its type made with its params, then its method.</summary>
+        public static int RunAgents()
+        {
+            var agents = Factory.Configuration.DocumentElement.SelectNodes("scheduling/agent").Cast<XmlElement>().ToList();
+            foreach (XmlElement node in agents)
+            {
+                object agent = Factory.CreateObject(node);
+                agent.GetType().GetMethod(node.GetAttribute("method")).Invoke(agent, null);
+            }
+
+            return agents.Count;
         }
 
         /// <summary>Signs a user in.</summary>

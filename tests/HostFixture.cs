@@ -7,6 +7,8 @@ using Sitecore.Data.Archiving;
 using Sitecore.Data;
 using Sitecore.Data.Items;
 using Sitecore.Hosting;
+using Sitecore.Shell.Framework.Commands;
+using Sitecore.Web.UI.Sheer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -50,6 +52,23 @@ namespace Sitecore.ChangesTracker.Tests
             Item item = parent.Add(name, new TemplateItem(Master.GetItem(template)));
             Edit(item, values);
             return Master.GetItem(item.ID);
+        }
+
+        /// <summary>A click, as the host sends it: the registered command runs with the parameters, then the user answers.</summary>
+        protected static string Invoke(string command, string parameters, string answer = null)
+        {
+            SheerResponse.Output.Clear();
+            var context = new CommandContext();
+            foreach (string pair in parameters.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                context.Parameters[pair.Split('=')[0]] = pair.Substring(pair.IndexOf('=') + 1);
+            }
+            CommandManager.GetCommand(command).Execute(context);
+            if (answer != null)
+            {
+                ClientPipelineArgs.Answer(answer);
+            }
+            return string.Join("\n", SheerResponse.Output);
         }
 
         protected static void Edit(Item item, params string[] values)

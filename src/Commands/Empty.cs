@@ -47,11 +47,11 @@ namespace Sitecore.ChangesTracker.Commands
                     query.OriginalLocation = Context.ContentDatabase.Name + @":%";
                     Assert.IsNotNull(archive, typeof(Sitecore.Data.Archiving.Archive));
 
-                    // Non-administrators only remove entries they archived themselves.
-                    // Administrators remove all matching entries.
+                    // Non-administrators only remove entries they archived themselves: ArchivedBy
+                    // holds "user|reason". Administrators remove all matching entries.
                     if (!Context.IsAdministrator)
                     {
-                        query.ArchivedBy = Context.User.Name;
+                        query.ArchivedBy = Context.User.Name + "|%";
                     }
 
                     archive.RemoveEntries(query);
