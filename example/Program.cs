@@ -21,6 +21,7 @@ using Sitecore.Web.UI.Sheer;
 internal static class Program
 {
     private static readonly List<Guid> archiveRows = new List<Guid>();
+    private static string requested;
 
     private static Database Master { get { return Context.ContentDatabase; } }
 
@@ -36,6 +37,7 @@ internal static class Program
             var words = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
             if (words.Count == 0 || words[0].StartsWith("#")) continue;
             Console.WriteLine("> " + line);
+            var before = Desktop.Top;
             try
             {
                 Run(words[0], words.Skip(1).ToList());
@@ -46,6 +48,8 @@ internal static class Program
             }
 
             foreach (string output in SheerResponse.Output.Concat(Log.Lines)) Console.WriteLine("  " + output);
+            if (Desktop.Top != before) Console.WriteLine(Desktop.Top == null ? "  (closed)" : "  [" + Desktop.Top.Url + "]\n" + Desktop.Top.Html);
+            requested = Desktop.RequestedUrl ?? requested;
             SheerResponse.Output.Clear();
             Log.Lines.Clear();
         }
@@ -63,9 +67,7 @@ internal static class Program
                 break;
             case "create":
                 Item parent = Get(Path.GetDirectoryName(args[0]).Replace('\\', '/'));
-                Item template = args[1].StartsWith("/") ? Master.GetItem(args[1]) : Master.GetItem("/sitecore/templates/System/Templates/" + args[1]);
-                if (template == null) throw new ArgumentException("no template " + args[1]);
-                Item created = parent.Add(Path.GetFileName(args[0]), new TemplateItem(template));
+                Item created = parent.Add(Path.GetFileName(args[0]), Host.ResolveTemplate(Master, args[1]));
                 if (args.Count > 2) Edit(created, args.Skip(2));
                 Show(Master.GetItem(created.ID));
                 break;
@@ -95,10 +97,25 @@ internal static class Program
                 Show(Get(args[0]));
                 break;
             case "invoke":
-                Invoke(string.Join(" ", args));
+                Desktop.Invoke(Resolve(string.Join(" ", args)));
                 break;
             case "answer":
-                ClientPipelineArgs.Answer(string.Join(" ", args));
+                Desktop.Answer(string.Join(" ", args));
+                break;
+            case "open":
+                string url = args.Count > 0 ? string.Join(" ", args) : requested;
+                if (url == null) throw new ArgumentException("no page, dialog or gallery to open");
+                Desktop.Open(url);
+                break;
+            case "ok":
+                Desktop.OK();
+                break;
+            case "ribbon":
+                if (Desktop.Top == null) throw new ArgumentException("no open form");
+                var html = new System.Web.UI.HtmlTextWriter(Console.Out);
+                foreach (var ribbon in Descendants(Desktop.Top.Controls).OfType<Sitecore.Web.UI.WebControls.Ribbons.Ribbon>()) ribbon.RenderControl(html);
+                html.Flush();
+                Console.WriteLine();
                 break;
             case "session":
                 foreach (var value in WebUtil.Session) Console.WriteLine("  " + value.Key + " = " + (value.Value is DateTime ? ((DateTime)value.Value).ToString("s") : value.Value));
@@ -115,15 +132,13 @@ internal static class Program
     }
 
     /// <summary>
-    /// A click: the command of that name runs with the click's arguments as parameters and query
-    /// string; an item path among them stands for the item's id, as the host's pages hand ids, and
-    /// "#N" (or "#N|#M") for the archival id of row N of the last archive listing.
+    /// A click as the host's pages send it: an item path among its arguments stands for the item's
+    /// id, and "#N" (or "#N|#M") for the archival id of row N of the last archive listing.
     /// </summary>
-    private static void Invoke(string click)
+    private static string Resolve(string click)
     {
         Message message = Message.Parse(click);
-        Command command = CommandManager.GetCommand(message.Name);
-        if (command == null) throw new ArgumentException("no command " + message.Name);
+        if (message.Arguments.Count == 0) return click;
         foreach (string key in message.Arguments.AllKeys)
         {
             string value = message.Arguments[key];
@@ -131,10 +146,16 @@ internal static class Program
             if (value.StartsWith("#")) message.Arguments[key] = string.Join("|", value.Split('|').Select(n => archiveRows[int.Parse(n.TrimStart('#')) - 1].ToString()));
         }
 
-        WebUtil.QueryString = new NameValueCollection(message.Arguments);
-        var context = new CommandContext();
-        context.Parameters.Add(message.Arguments);
-        command.Execute(context);
+        return message.Name + "(" + string.Join(",", message.Arguments.AllKeys.Select(k => k + "=" + message.Arguments[k])) + ")";
+    }
+
+    private static IEnumerable<System.Web.UI.Control> Descendants(IEnumerable<System.Web.UI.Control> controls)
+    {
+        foreach (var control in controls)
+        {
+            yield return control;
+            foreach (var child in Descendants(control.Controls.Cast<System.Web.UI.Control>())) yield return child;
+        }
     }
 
     /// <summary>Prints the rows of the database's Archive table, oldest first.</summary>

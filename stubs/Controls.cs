@@ -185,12 +185,57 @@ namespace Sitecore.Web.UI.WebControls
 
 namespace Sitecore.Web.UI.WebControls.Ribbons
 {
-    /// <summary>The ribbon of a form, drawn from the ribbon items of its command context.</summary>
+    /// <summary>
+    /// The ribbon of a form, drawn from the items under the command context's ribbon source: strips
+    /// hold chunks, chunks hold buttons. A button's command gives its header, icon and click; a
+    /// button with a Gallery opens that gallery; an item with a Type is a panel that draws itself.
+    /// </summary>
     public class Ribbon : WebControl
     {
         public Ribbon() : base(HtmlTextWriterTag.Div) { }
 
         public CommandContext CommandContext { get; set; }
+
+        protected override void RenderContents(HtmlTextWriter writer)
+        {
+            if (CommandContext == null || CommandContext.RibbonSourceUri == null) return;
+            var uri = CommandContext.RibbonSourceUri;
+            Item source = Sitecore.Configuration.Factory.GetDatabase(uri.DatabaseName).GetItem(uri.ItemID);
+            foreach (Item strip in source.Children)
+            {
+                writer.Write("<div class=\"scRibbonStrip\">" + strip.Name);
+                foreach (Item chunk in strip.Children)
+                {
+                    writer.Write("<div class=\"scRibbonChunk\">" + chunk.Name);
+                    foreach (Item button in chunk.Children) RenderButton(writer, button);
+                    writer.Write("</div>");
+                }
+
+                writer.Write("</div>");
+            }
+        }
+
+        private void RenderButton(HtmlTextWriter writer, Item button)
+        {
+            string type = button.Fields["Type"].Value, click = button.Fields["Click"].Value, gallery = button.Fields["Gallery"].Value;
+            if (type.Length > 0)
+            {
+                ((Sitecore.Shell.Web.UI.WebControls.RibbonPanel)Activator.CreateInstance(Type.GetType(type, true))).Render(writer, this, button, CommandContext);
+                return;
+            }
+
+            string header = button.Fields["Header"].Value, icon = button.Fields["Icon"].Value;
+            var command = click.Length == 0 ? null : CommandManager.GetCommand(Message.Parse(click).Name);
+            if (command != null)
+            {
+                header = command.GetHeader(CommandContext, header);
+                icon = command.GetIcon(CommandContext, icon);
+                click = command.GetClick(CommandContext, click);
+            }
+
+            string onclick = gallery.Length > 0 ? "scContent.showGallery('" + UIUtil.GetUri("control:" + gallery.Replace('?', '&')) + "')" : "scForm.invoke('" + click + "')";
+            writer.Write("<a class=\"scRibbonButton\" onclick=\"javascript:return " + System.Web.HttpUtility.HtmlAttributeEncode(onclick) + "\"><img src=\"" + icon + "\" />" + System.Web.HttpUtility.HtmlEncode(header) + "</a>");
+        }
     }
 }
 

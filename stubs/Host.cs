@@ -40,6 +40,14 @@ namespace Sitecore.Hosting
                 AddSystemItems(database);
             }
 
+            string items = Path.Combine(root, "App_Config", "Items");
+            foreach (string file in new[] { Path.Combine(root, "App_Config", "Host.items.xml") }.Concat(Directory.Exists(items) ? Directory.GetFiles(items, "*.xml").OrderBy(f => f) : Enumerable.Empty<string>()))
+            {
+                LoadItems(file);
+            }
+
+            Desktop.Reset();
+
             WebUtil.Session.Clear();
             WebUtil.QueryString.Clear();
             SheerResponse.Output.Clear();
@@ -59,6 +67,45 @@ namespace Sitecore.Hosting
             }
 
             return agents.Count;
+        }
+
+        /// <summary>A template by path, or one of the system templates by name.</summary>
+        public static TemplateItem ResolveTemplate(Database database, string pathOrName)
+        {
+            Item template = database.GetItem(pathOrName.StartsWith("/") ? pathOrName : "/sitecore/templates/System/Templates/" + pathOrName);
+            if (template == null) throw new ArgumentException("no template " + pathOrName);
+            return new TemplateItem(template);
+        }
+
+        /// <summary>
+        /// Adds the items of a data file that the database lacks: each top item element names a path,
+        /// made of folders where missing; the items under it have a name, a template and fields.
+        /// </summary>
+        private static void LoadItems(string file)
+        {
+            var document = new XmlDocument();
+            document.Load(file);
+            Database database = Factory.GetDatabase(document.DocumentElement.GetAttribute("database"));
+            foreach (XmlElement element in document.DocumentElement.SelectNodes("item"))
+            {
+                Item parent = database.CreateItemPath(element.GetAttribute("path"), ResolveTemplate(database, "Folder"));
+                foreach (XmlElement child in element.SelectNodes("item")) LoadItem(parent, child);
+            }
+        }
+
+        private static void LoadItem(Item parent, XmlElement element)
+        {
+            string name = element.GetAttribute("name");
+            Item item = parent.Children.FirstOrDefault(c => c.Name == name);
+            if (item == null)
+            {
+                item = parent.Add(name, ResolveTemplate(parent.Database, element.GetAttribute("template")));
+                item.Editing.BeginEdit();
+                foreach (XmlElement field in element.SelectNodes("field")) item.Fields[field.GetAttribute("name")].Value = field.InnerText;
+                item.Editing.EndEdit();
+            }
+
+            foreach (XmlElement child in element.SelectNodes("item")) LoadItem(item, child);
         }
 
         /// <summary>Signs a user in.</summary>

@@ -179,12 +179,9 @@ namespace Sitecore.Shell.Applications.ContentEditor
 
         public virtual void RenderField(System.Web.UI.Control parent, Field field, Item fieldType, bool readOnly, string value)
         {
-            var row = new Panel { CssClass = "scEditorFieldRow" };
-            var label = new System.Web.UI.WebControls.Label { Text = field.TemplateField.Name + ":", CssClass = "scEditorFieldLabel" };
-            var input = new TextBox { ID = field.ControlID, Text = value, ReadOnly = readOnly };
-            if (readOnly) input.Attributes["disabled"] = "disabled";
-            row.Controls.Add(label);
-            row.Controls.Add(input);
+            var row = new Sitecore.Web.UI.HtmlControls.Border { Class = "scEditorFieldRow" };
+            row.Controls.Add(new Sitecore.Web.UI.HtmlControls.Label { Header = field.TemplateField.Name + ":", CssClass = "scEditorFieldLabel" });
+            row.Controls.Add(new Sitecore.Web.UI.HtmlControls.Edit { ID = field.ControlID, Value = value, Disabled = readOnly });
             parent.Controls.Add(row);
         }
 

@@ -25,9 +25,9 @@ namespace Sitecore.ChangesTracker.Tests
             Item templates = Master.GetItem("/sitecore/templates");
             PageTemplate = Create(templates, "Page", TemplateIDs.Template);
             Item section = Create(PageTemplate, "Data", TemplateIDs.TemplateSection);
-            Create(section, "Title", TemplateIDs.TemplateField, "Shared=1");
-            Create(section, "Summary", TemplateIDs.TemplateField, "Unversioned=1");
-            Create(section, "Body", TemplateIDs.TemplateField);
+            Create(section, "Title", TemplateIDs.TemplateField, "Type=Single-Line Text", "Shared=1");
+            Create(section, "Summary", TemplateIDs.TemplateField, "Type=Multi-Line Text", "Unversioned=1");
+            Create(section, "Body", TemplateIDs.TemplateField, "Type=Rich Text");
             Content = Master.GetItem("/sitecore/content");
         }
 

@@ -113,6 +113,9 @@ namespace Sitecore.ChangesTracker.UI
       string currentVersionNumber = WebUtil.GetSessionString("arc_ver_db", "0");
       
       commandContext.Parameters["arc_ver_db"] = currentVersionNumber;
+
+      // The archived side's language, which cpLanguages names in the ribbon.
+      commandContext.Parameters["arc_lang_cp"] = WebUtil.GetSessionString("arc_lang_cp", Sitecore.Context.ContentLanguage.Name);
       
       // The archived item's id is looked up in the content database with the language and version
       // chosen for the current side.
