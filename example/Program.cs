@@ -107,6 +107,10 @@ internal static class Program
                 if (url == null) throw new ArgumentException("no page, dialog or gallery to open");
                 Desktop.Open(url);
                 break;
+            case "select":
+                Desktop.Select(args.Select(int.Parse).ToArray());
+                Console.WriteLine("  selected " + string.Join(", ", args));
+                break;
             case "ok":
                 Desktop.OK();
                 break;
