@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Collections.Specialized;
 using Sitecore;
 using Sitecore.Configuration;
+using Sitecore.Data.SqlServer;
 using Sitecore.Data;
 using Sitecore.Data.Items;
 using Sitecore.Data.Managers;
@@ -28,7 +29,7 @@ internal static class Program
     private static int Main(string[] args)
     {
         string dataFolder = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "changestracker-" + Guid.NewGuid().ToString("N"));
-        Host.Start(dataFolder);
+        Host.Start(dataFolder, args.Skip(1).ToArray());
         Host.SignIn("sitecore\\admin", true);
         Console.WriteLine("data folder: " + dataFolder + "; signed in as sitecore\\admin");
         string line;
@@ -128,7 +129,8 @@ internal static class Program
                 Console.WriteLine("  ran " + Host.RunAgents() + " scheduled agent(s)");
                 break;
             case "archive":
-                PrintArchive(args.Count > 0 ? Factory.GetDatabase(args[0]) : Master);
+                string store = args.Count > 0 ? args[0] : Master.Name;
+                PrintArchive(Factory.GetConfigNode("databases/database[@id='" + store + "']") != null ? Factory.GetDatabase(store).DataApi : new SqlServerDataApi(Settings.GetConnectionString(store)));
                 break;
             default:
                 throw new ArgumentException("unknown action " + action);
@@ -162,10 +164,9 @@ internal static class Program
         }
     }
 
-    /// <summary>Prints the rows of the database's Archive table, oldest first.</summary>
-    private static void PrintArchive(Database database)
+    /// <summary>Prints the rows of the Archive table of a database or external store, oldest first.</summary>
+    private static void PrintArchive(Sitecore.Data.DataProviders.Sql.SqlDataApi api)
     {
-        var api = database.DataApi;
         archiveRows.Clear();
         using (var reader = api.CreateReader("SELECT {0}ArchivalId{1}, {0}ArchiveDate{1}, {0}Name{1}, {0}ArchivedBy{1}, {0}OriginalLocation{1} FROM {0}Archive{1} ORDER BY {0}ArchiveDate{1}"))
         {
@@ -198,7 +199,8 @@ internal static class Program
             int eq = assignment.IndexOf('=');
             var field = item.Fields[assignment.Substring(0, eq)];
             if (field == null) throw new ArgumentException("no field " + assignment.Substring(0, eq) + " in the template of " + item.Paths.Path);
-            field.Value = assignment.Substring(eq + 1);
+            if (field.IsBlobField) field.SetBlobStream(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(assignment.Substring(eq + 1))));
+            else field.Value = assignment.Substring(eq + 1);
         }
 
         item.Editing.EndEdit();
@@ -214,15 +216,15 @@ internal static class Program
         {
             if (field.IsShared)
             {
-                Print("shared", field.Name, item.Fields[field.ID].GetValue(false, false));
+                Print("shared", item.Fields[field.ID]);
                 continue;
             }
 
             foreach (Language language in item.Languages)
             {
                 Item inLanguage = item.Database.GetItem(item.ID, language, Sitecore.Data.Version.Latest);
-                if (field.IsUnversioned) Print(language.Name, field.Name, inLanguage.Fields[field.ID].GetValue(false, false));
-                else foreach (Item version in inLanguage.Versions.GetVersions()) Print(language.Name + " #" + version.Version, field.Name, version.Fields[field.ID].GetValue(false, false));
+                if (field.IsUnversioned) Print(language.Name, inLanguage.Fields[field.ID]);
+                else foreach (Item version in inLanguage.Versions.GetVersions()) Print(language.Name + " #" + version.Version, version.Fields[field.ID]);
             }
         }
 
@@ -232,5 +234,12 @@ internal static class Program
     private static void Print(string where, string name, string value)
     {
         if (value != null) Console.WriteLine("    [" + where + "] " + name + " = " + value);
+    }
+
+    private static void Print(string where, Sitecore.Data.Fields.Field field)
+    {
+        Print(where, field.Name, field.GetValue(false, false));
+        var blob = field.IsBlobField ? field.GetBlobStream() : null;
+        if (blob != null) Console.WriteLine("      blob: " + new StreamReader(blob).ReadToEnd());
     }
 }

@@ -21,23 +21,30 @@ namespace Sitecore.Hosting
         public static readonly ID Templates = ID.Parse("{6AD5ACCF-293A-4CD3-8937-5CD36A6E2DFB}");
 
         /// <summary>
-        /// Loads App_Config/Sitecore.config with the includes of App_Config/Include, opens the
-        /// databases in the data folder, applies the schema and adds the system items they lack.
+        /// Loads App_Config/Sitecore.config with the includes of App_Config/Include and then the
+        /// extra includes given, opens the databases in the data folder, applies the schema and adds
+        /// the system items they lack. A connection string with a schema attribute gets that schema.
         /// </summary>
-        public static void Start(string dataFolder)
+        public static void Start(string dataFolder, params string[] extraIncludes)
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
             Data.SqlServer.SqlServerDataApi.CloseAll();
             Directory.CreateDirectory(dataFolder);
             string includes = Path.Combine(root, "App_Config", "Include");
             Factory.Load(Path.Combine(root, "App_Config", "Sitecore.config"),
-                Directory.Exists(includes) ? Directory.GetFiles(includes, "*.config").OrderBy(f => f) : Enumerable.Empty<string>(),
+                (Directory.Exists(includes) ? Directory.GetFiles(includes, "*.config").OrderBy(f => f) : Enumerable.Empty<string>()).Concat(extraIncludes.Select(f => Path.Combine(root, f))),
                 new Dictionary<string, string> { { "dataFolder", Path.GetFullPath(dataFolder) } });
             string schema = File.ReadAllText(Path.Combine(root, "App_Config", "Host.sql"));
             foreach (Database database in Factory.GetDatabases())
             {
                 foreach (string statement in schema.Split(';').Where(s => s.Contains("CREATE"))) database.DataApi.Execute(statement);
                 AddSystemItems(database);
+            }
+
+            foreach (XmlElement store in Factory.Configuration.DocumentElement.SelectNodes("connectionStrings/add[@schema]"))
+            {
+                var api = new Data.SqlServer.SqlServerDataApi(store.GetAttribute("connectionString"));
+                foreach (string statement in File.ReadAllText(Path.Combine(root, store.GetAttribute("schema"))).Split(';').Where(s => s.Contains("CREATE"))) api.Execute(statement);
             }
 
             string items = Path.Combine(root, "App_Config", "Items");

@@ -359,6 +359,37 @@ namespace Sitecore.Data.Fields
             }
         }
 
+        /// <summary>Stores the data in the Blobs table; the field's value becomes the blob's id.</summary>
+        public void SetBlobStream(System.IO.Stream stream)
+        {
+            var data = new System.IO.MemoryStream();
+            stream.CopyTo(data);
+            Guid blobId = Guid.NewGuid();
+            item.Database.DataApi.Execute("INSERT INTO {0}Blobs{1} ({0}Id{1}, {0}BlobId{1}, {0}Index{1}, {0}Data{1}, {0}Created{1}) VALUES ({2}id{3}, {2}blob{3}, 0, {2}data{3}, {2}now{3})",
+                "id", Guid.NewGuid(), "blob", blobId, "data", data.ToArray(), "now", DateTime.UtcNow);
+            Value = new ID(blobId).ToString();
+        }
+
+        /// <summary>The data of the blob that the field's value names, or null.</summary>
+        public System.IO.Stream GetBlobStream()
+        {
+            ID blobId;
+            if (!ID.TryParse(Value, out blobId)) return null;
+            var api = item.Database.DataApi;
+            var data = new System.IO.MemoryStream();
+            using (var reader = api.CreateReader("SELECT {0}Data{1} FROM {0}Blobs{1} WHERE {0}BlobId{1} = {2}blob{3} ORDER BY {0}Index{1}", "blob", blobId.ToGuid()))
+            {
+                while (reader.Read())
+                {
+                    var chunk = (byte[])reader.InnerReader.GetValue(0);
+                    data.Write(chunk, 0, chunk.Length);
+                }
+            }
+
+            data.Position = 0;
+            return data.Length == 0 ? null : data;
+        }
+
         /// <summary>Null where the item holds no value; the stand-in has no standard or default values.</summary>
         public string GetValue(bool allowStandardValue, bool allowDefaultValue)
         {

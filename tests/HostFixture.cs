@@ -18,9 +18,9 @@ namespace Sitecore.ChangesTracker.Tests
     /// <summary>Starts the host stand-in on a fresh data folder with a page template of three fields.</summary>
     public abstract class HostFixture
     {
-        protected HostFixture()
+        protected HostFixture(params string[] includes)
         {
-            Host.Start(Path.Combine(Path.GetTempPath(), "ct-tests-" + Guid.NewGuid().ToString("N")));
+            Host.Start(Path.Combine(Path.GetTempPath(), "ct-tests-" + Guid.NewGuid().ToString("N")), includes);
             Host.SignIn("sitecore\\editor", false);
             Item templates = Master.GetItem("/sitecore/templates");
             PageTemplate = Create(templates, "Page", TemplateIDs.Template);
