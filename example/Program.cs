@@ -118,7 +118,7 @@ internal static class Program
             case "ribbon":
                 if (Desktop.Top == null) throw new ArgumentException("no open form");
                 var html = new System.Web.UI.HtmlTextWriter(Console.Out);
-                foreach (var ribbon in Descendants(Desktop.Top.Controls).OfType<Sitecore.Web.UI.WebControls.Ribbons.Ribbon>()) ribbon.RenderControl(html);
+                foreach (var ribbon in Desktop.All(Desktop.Top.Controls).OfType<Sitecore.Web.UI.WebControls.Ribbons.Ribbon>()) ribbon.RenderControl(html);
                 html.Flush();
                 Console.WriteLine();
                 break;
@@ -153,15 +153,6 @@ internal static class Program
         }
 
         return message.Name + "(" + string.Join(",", message.Arguments.AllKeys.Select(k => k + "=" + message.Arguments[k])) + ")";
-    }
-
-    private static IEnumerable<System.Web.UI.Control> Descendants(IEnumerable<System.Web.UI.Control> controls)
-    {
-        foreach (var control in controls)
-        {
-            yield return control;
-            foreach (var child in Descendants(control.Controls.Cast<System.Web.UI.Control>())) yield return child;
-        }
     }
 
     /// <summary>Prints the rows of the Archive table of a database or external store, oldest first.</summary>

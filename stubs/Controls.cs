@@ -71,11 +71,6 @@ namespace Sitecore.Web.UI.HtmlControls
 
     public class Literal : Label
     {
-        public string Text
-        {
-            get { return Header; }
-            set { Header = value; }
-        }
     }
 
     public class Space : Control
