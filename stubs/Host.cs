@@ -34,17 +34,15 @@ namespace Sitecore.Hosting
             Factory.Load(Path.Combine(root, "App_Config", "Sitecore.config"),
                 (Directory.Exists(includes) ? Directory.GetFiles(includes, "*.config").OrderBy(f => f) : Enumerable.Empty<string>()).Concat(extraIncludes.Select(f => Path.Combine(root, f))),
                 new Dictionary<string, string> { { "dataFolder", Path.GetFullPath(dataFolder) } });
-            string schema = File.ReadAllText(Path.Combine(root, "App_Config", "Host.sql"));
             foreach (Database database in Factory.GetDatabases())
             {
-                foreach (string statement in schema.Split(';').Where(s => s.Contains("CREATE"))) database.DataApi.Execute(statement);
+                ApplySchema(database.DataApi, Path.Combine(root, "App_Config", "Host.sql"));
                 AddSystemItems(database);
             }
 
             foreach (XmlElement store in Factory.Configuration.DocumentElement.SelectNodes("connectionStrings/add[@schema]"))
             {
-                var api = new Data.SqlServer.SqlServerDataApi(store.GetAttribute("connectionString"));
-                foreach (string statement in File.ReadAllText(Path.Combine(root, store.GetAttribute("schema"))).Split(';').Where(s => s.Contains("CREATE"))) api.Execute(statement);
+                ApplySchema(new Data.SqlServer.SqlServerDataApi(store.GetAttribute("connectionString")), Path.Combine(root, store.GetAttribute("schema")));
             }
 
             string items = Path.Combine(root, "App_Config", "Items");
@@ -74,6 +72,11 @@ namespace Sitecore.Hosting
             }
 
             return agents.Count;
+        }
+
+        private static void ApplySchema(Data.DataProviders.Sql.SqlDataApi api, string file)
+        {
+            foreach (string statement in File.ReadAllText(file).Split(';').Where(s => s.Contains("CREATE"))) api.Execute(statement);
         }
 
         /// <summary>A template by path, or one of the system templates by name.</summary>
