@@ -82,6 +82,7 @@ namespace Sitecore.ChangesTracker.Tests
 
             Assert.Equal(new[] { "Body", "Summary", "Title" }, Master.GetItem(section.ID).Children.Select(f => f.Name));
             Assert.Equal("", Master.GetItem(body.ID).Fields[TemplateFieldIDs.Shared].Value);
+            Assert.Equal("1", Master.GetItem(section.Children.Single(f => f.Name == "Title").ID).Fields[TemplateFieldIDs.Shared].Value);
         }
 
         [Fact]

@@ -296,9 +296,12 @@ namespace Sitecore.ChangesTracker.Archiving
                                     var fsh = arf.Fields.FirstOrDefault(fi => fi.FieldId == TemplateFieldIDs.Shared.ToGuid());
                                     if (fsh != null)
                                     {
-                                        if (fsh.Value == "1" && field.IsShared == false)
+                                        if (fsh.Value == "1")
                                         {
-                                            db.Engines.TemplateEngine.ChangeFieldSharing(field, TemplateFieldSharing.Shared);
+                                            if (field.IsShared == false)
+                                            {
+                                                db.Engines.TemplateEngine.ChangeFieldSharing(field, TemplateFieldSharing.Shared);
+                                            }
                                         }
                                         else
                                         {
