@@ -46,9 +46,9 @@ namespace Sitecore.ChangesTracker.Tests
         public void TemplateComparerMarksAddedAndDeletedFieldsAndRestoresOnOK()
         {
             Item section = PageTemplate.Children.Single();
-            Edit(section.Children.Single(f => f.Name == "Title"), "Type=Text");
-            Guid point = Entries(PageTemplate.ID).Where(e => e.Reason == "saved").OrderBy(e => e.ArchiveDate).Last().ArchivalId;
             Create(section, "Extra", TemplateIDs.TemplateField, "Type=Rich Text");
+            Guid point = Entries(PageTemplate.ID).Where(e => e.Reason == "saved").OrderBy(e => e.ArchiveDate).Last().ArchivalId;
+            Create(section, "Later", TemplateIDs.TemplateField, "Type=Rich Text");
             section.Children.Single(f => f.Name == "Summary").Delete();
 
             Invoke("restore:compare", "item=" + point + ",archivename=changetracker");
@@ -60,7 +60,7 @@ namespace Sitecore.ChangesTracker.Tests
             Assert.Contains("confirm: You are about to restore a template audit point", string.Join("\n", SheerResponse.Output));
             Desktop.Answer("yes");
             Assert.Null(Desktop.Top);
-            Assert.Equal(new[] { "Body", "Summary", "Title" }, Master.GetItem(section.ID).Children.Select(f => f.Name));
+            Assert.Equal(new[] { "Body", "Extra", "Summary", "Title" }, Master.GetItem(section.ID).Children.Select(f => f.Name));
         }
     }
 }

@@ -211,9 +211,8 @@ namespace Sitecore.ChangesTracker.UI {
         rendered.Add(ID.Parse(item.ItemId));
 
         var name = new Edit { Disabled = true, Value = item.Name, ID = "name+" + item.ItemId.ToString() + "_archived" };
-        // First throws if the archived field item has no Type value, whereas Shared, Unversioned
-        // and Blob simply default to unchecked.
-        var typeValue = item.Fields.First(f => f.FieldId == TemplateFieldIDs.Type.ToGuid()).Value;
+        var typeField = item.Fields.FirstOrDefault(f => f.FieldId == TemplateFieldIDs.Type.ToGuid());
+        var typeValue = typeField != null ? typeField.Value : string.Empty;
         var type = new Edit { Disabled = true, Value = typeValue, ID = "type_" + item.ItemId.ToString() + "_archived" };
         var shared = new Checkbox { Header = "Shared; ", Disabled = true, ID = "shared_" + item.ItemId.ToString() + "_archived" };
         var unversioned = new Checkbox { Header = "Unversioned; ", Disabled = true, ID = "unversioned_" + item.ItemId.ToString() + "_archived" };
