@@ -121,9 +121,6 @@ namespace Sitecore.Web.UI.HtmlControls
             }
         }
 
-        /// <summary>"1" when checked, else empty.</summary>
-        public string Value { get { return Checked ? "1" : string.Empty; } }
-
         public override void RenderEndTag(HtmlTextWriter writer)
         {
             base.RenderEndTag(writer);

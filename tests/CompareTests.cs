@@ -40,21 +40,34 @@ namespace Sitecore.ChangesTracker.Tests
             Desktop.Answer("yes");
             Assert.Null(Desktop.Top);
             Assert.Equal("Long", Master.GetItem(page.ID).Fields["Body"].Value);
+
+            Host.SignIn("sitecore\\other", false);
+            Edit(Master.GetItem(page.ID.ToString(), Language.Parse("en"), new Sitecore.Data.Version(2)), "Body=Second");
+            string versions = Desktop.Open("/sitecore/shell/default.aspx?xmlcontrol=ChangesTracker.Gallery.Versions&view=_db").Html;
+            Assert.Contains("by <b>sitecore\\editor</b>", versions);
+            Assert.Contains("by <b>sitecore\\other</b>", versions);
         }
 
         [Fact]
         public void TemplateComparerMarksAddedAndDeletedFieldsAndRestoresOnOK()
         {
             Item section = PageTemplate.Children.Single();
+            section.Editing.BeginEdit();
+            section.Name = "Data's";
+            section.Editing.EndEdit();
             Create(section, "Extra", TemplateIDs.TemplateField, "Type=Rich Text");
             Guid point = Entries(PageTemplate.ID).Where(e => e.Reason == "saved").OrderBy(e => e.ArchiveDate).Last().ArchivalId;
             Create(section, "Later", TemplateIDs.TemplateField, "Type=Rich Text");
             section.Children.Single(f => f.Name == "Summary").Delete();
+            Item title = section.Children.Single(f => f.Name == "Title");
+            Edit(title, "Shared=");
 
             Invoke("restore:compare", "item=" + point + ",archivename=changetracker");
             string html = Open();
             Assert.Contains("This field has been deleted.", html);
             Assert.Contains("This field has been added after audit point creation.", html);
+            Assert.Contains("&#39;Data\\u0027s&#39;)", html);
+            Assert.Matches("border-color:red;\">\\s*<input id=\"cname" + System.Text.RegularExpressions.Regex.Escape(title.ID.ToString()), html);
 
             Desktop.OK();
             Assert.Contains("confirm: You are about to restore a template audit point", string.Join("\n", SheerResponse.Output));

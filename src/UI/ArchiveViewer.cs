@@ -45,7 +45,7 @@ namespace Sitecore.ChangesTracker.UI
         {
             var context = new CommandContext();
             context.Parameters["item"] = string.Join("|", this.Entries.Controls.OfType<Border>().Select(row => row.Controls[0]).OfType<Checkbox>()
-                .Where(box => box.Value == "1").Select(box => new Guid(box.ID.Substring("entry_".Length)).ToString()));
+                .Where(box => box.Checked).Select(box => new Guid(box.ID.Substring("entry_".Length)).ToString()));
             context.Parameters["archivename"] = "changetracker";
             context.RibbonSourceUri = Client.GetItemNotNull("/sitecore/content/Applications/Archives/Audit Points/Ribbon", Client.CoreDatabase).Uri;
             return context;

@@ -57,7 +57,7 @@ namespace Sitecore.ChangesTracker.UI
                         {
                             Item itmVersion = itmVersions[v];
                             if (strView == "_db")
-                                BuildVersionsList(strCommand, item.Version.Number.ToString(), item.Language.Name, item.Statistics.UpdatedBy, item.Statistics.Updated, itmVersion.Version.Number.ToString());
+                                BuildVersionsList(strCommand, item.Version.Number.ToString(), item.Language.Name, itmVersion.Statistics.UpdatedBy, itmVersion.Statistics.Updated, itmVersion.Version.Number.ToString());
                         }
                     }
                 }

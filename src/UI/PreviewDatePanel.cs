@@ -115,11 +115,11 @@ namespace Sitecore.ChangesTracker.UI
             output.Write("</td>");
             output.Write("</tr>");
 
-            output.Write("<tr>");
+            output.Write("<tr><td colspan=\"3\">");
 
             RenderTime(output, date, culture);
 
-            output.Write("</tr>");
+            output.Write("</td></tr>");
 
             output.Write("</table>");
             output.Write("</a>");

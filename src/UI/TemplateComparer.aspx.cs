@@ -123,9 +123,8 @@ namespace Sitecore.ChangesTracker.UI {
       Border border = new Border();
       border.Class = "scEditorSectionCaptionExpanded";
       border.ID = "Section_" + sId.ToString();
-      // The section name is placed inside a quoted JavaScript string as it is, so a name that
-      // contains an apostrophe ends that string early.
-      border.Attributes.Add("ondblclick", "javascript:scContent.toggleSection('" + border.ID + "','" + sectionName + "')");
+      // The section name is encoded for the quoted JavaScript string it is placed in.
+      border.Attributes.Add("ondblclick", "javascript:scContent.toggleSection('" + border.ID + "','" + System.Web.HttpUtility.JavaScriptStringEncode(sectionName) + "')");
 
       var header = new Label { Header = sectionName };
 
@@ -254,11 +253,11 @@ namespace Sitecore.ChangesTracker.UI {
         borderArchived.Controls.Add(type);
         fieldDetail.Add("type", type.Value);
         borderArchived.Controls.Add(shared);
-        fieldDetail.Add("shared", shared.Value);
+        fieldDetail.Add("shared", shared.Checked.ToString());
         borderArchived.Controls.Add(unversioned);
-        fieldDetail.Add("unversioned", unversioned.Value);
+        fieldDetail.Add("unversioned", unversioned.Checked.ToString());
         borderArchived.Controls.Add(blob);
-        fieldDetail.Add("blob", blob.Value);
+        fieldDetail.Add("blob", blob.Checked.ToString());
       }
       else
       {
@@ -298,17 +297,17 @@ namespace Sitecore.ChangesTracker.UI {
           }
 
           sharedLbl.Checked = current.IsShared;
-          if (fieldDetail.ContainsKey("shared") && sharedLbl.Value != fieldDetail["shared"]){
+          if (fieldDetail.ContainsKey("shared") && sharedLbl.Checked.ToString() != fieldDetail["shared"]){
             isDifferent = true;
           }
 
           unversionedLbl.Checked = current.IsUnversioned;
-          if (fieldDetail.ContainsKey("unversioned") && unversionedLbl.Value != fieldDetail["unversioned"]){
+          if (fieldDetail.ContainsKey("unversioned") && unversionedLbl.Checked.ToString() != fieldDetail["unversioned"]){
             isDifferent = true;
           }
 
           blobLbl.Checked = current.IsBlob;
-          if (fieldDetail.ContainsKey("blob") && blobLbl.Value != fieldDetail["blob"]){
+          if (fieldDetail.ContainsKey("blob") && blobLbl.Checked.ToString() != fieldDetail["blob"]){
             isDifferent = true;
           }
 
