@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Sitecore.ChangesTracker.Archiving;
 using Sitecore.Data.Items;
 using Xunit;
@@ -31,6 +32,9 @@ namespace Sitecore.ChangesTracker.Tests
             Assert.Equal("saved", entry.Reason);
             Assert.Equal("sitecore\\editor", entry.ArchivedBy);
             Assert.Equal("/sitecore/content/Home", entry.OriginalLocation);
+
+            Guid plain = Archive.ArchiveItem(restored);
+            Assert.Contains(plain, Archive.GetDateEntriesForUser(Context.User, 0, 100, DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1)).Select(e => e.ArchivalId));
         }
     }
 }

@@ -52,10 +52,17 @@ namespace Sitecore.ChangesTracker.Tests
         [Fact]
         public void TemplateConsistencyTellsHowTheTemplateChangedSinceThePoint()
         {
+            Item templates = Master.GetItem("/sitecore/templates");
+            Item first = Create(templates, "First", TemplateIDs.Template), second = Create(templates, "Second", TemplateIDs.Template);
+            Edit(PageTemplate, "__Base template=" + first.ID);
             Item page = Create(Content, "Home", PageTemplate.ID, "Body=Text");
             Guid point = Point(page, "saved");
             Item[] fields = PageTemplate.Children.Single().Children.ToArray();
             Assert.Equal(ChangeTrackerArchive.ChangesLevel.Ok, Archive.CheckTemplateConsistency(point).Cahnges);
+
+            Edit(Master.GetItem(PageTemplate.ID), "__Base template=" + second.ID);
+            Assert.Equal(ChangeTrackerArchive.ChangesLevel.CriticalCanges, Archive.CheckTemplateConsistency(point).Cahnges);
+            Edit(Master.GetItem(PageTemplate.ID), "__Base template=" + first.ID);
 
             Edit(fields[0], "Type=Multi-Line Text");
             Assert.Equal(ChangeTrackerArchive.ChangesLevel.Changed, Archive.CheckTemplateConsistency(point).Cahnges);

@@ -69,6 +69,9 @@ namespace Sitecore.ChangesTracker.Tests
             }
             using (new ArchiveDisabler())
             {
+                using (new ArchiveDisabler())
+                {
+                }
                 Edit(page, "Body=Quieter");
             }
             using (new ArchiveDisabler(PageTemplate.ID.ToGuid()))

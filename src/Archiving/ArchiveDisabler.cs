@@ -11,9 +11,10 @@ namespace Sitecore.ChangesTracker.Archiving
     public class ArchiveDisabler : IDisposable
     {
         /// <summary>
-        /// Static state shared by every request and thread, with no locking around the list.
+        /// Static state shared by every request and thread; the list is locked around each use, and
+        /// it guards this count of active global disablers too.
         /// </summary>
-        static bool activeglobal = false;
+        static int activeglobal = 0;
         /// <summary>
         /// A list rather than a set, so nested disablers for the same item each add an entry and
         /// each Dispose removes only one.
@@ -25,33 +26,33 @@ namespace Sitecore.ChangesTracker.Archiving
         {
             Diagnostics.Assert.ArgumentNotNull(itemId, "itemId");
             id = itemId;
-            Ids.Add(itemId);
+            lock (Ids) Ids.Add(itemId);
         }
 
         public ArchiveDisabler()
         {
-            activeglobal = true;
+            lock (Ids) activeglobal++;
         }
 
         public static void ActivateForItem(Guid itemId)
         {
-            Ids.Add(itemId);
+            lock (Ids) Ids.Add(itemId);
         }
 
         public static void DeactivateForItem(Guid itemId)
         {
-            Ids.Remove(itemId);
+            lock (Ids) Ids.Remove(itemId);
         }
 
         public static bool IsActiveForItem(Guid itemId)
         {
-            return Ids.Contains(itemId) || activeglobal;
+            lock (Ids) return Ids.Contains(itemId) || activeglobal > 0;
 
         }
 
         public static bool IsActiveGlobal
         {
-            get { return activeglobal; }
+            get { return activeglobal > 0; }
         }
 
         #region IDisposable Members
@@ -59,14 +60,14 @@ namespace Sitecore.ChangesTracker.Archiving
         public void Dispose()
         {
             // An instance made by the parameterless constructor has an empty id, so disposing it
-            // clears the global switch.
+            // releases its hold on the global switch.
             if (id == Guid.Empty)
             {
-                activeglobal = false;
+                lock (Ids) activeglobal--;
                 return;
             }
 
-            Ids.Remove(id);
+            lock (Ids) Ids.Remove(id);
         }
 
         #endregion

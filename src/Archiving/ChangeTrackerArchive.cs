@@ -389,15 +389,13 @@ namespace Sitecore.ChangesTracker.Archiving
                 if (Hash.Equals(entry.Templates)) return new EntryState(ChangesLevel.Ok, Guid.Empty);
                 Dictionary<string, string> systemhashes = ChangeTrackerArchive.GetHashesFromString(Utility.GetItemTemplatesHash(template));
                 Dictionary<string, string> entryhashes = ChangeTrackerArchive.GetHashesFromString(entry.Templates);
-                // A different number of templates in the chain counts as critical.
-                if (systemhashes.Count != entryhashes.Count)
+                // A different number or set of templates in the chain counts as critical.
+                if (systemhashes.Count != entryhashes.Count || systemhashes.Keys.Except(entryhashes.Keys).Any())
                 {
                     return new EntryState(ChangesLevel.CriticalCanges, entry.ArchivalId);
                 }
                 foreach (KeyValuePair<string, string> item in systemhashes)
                 {
-                    // Throws KeyNotFoundException if a current template id is absent from the
-                    // stored hash string.
                     if (item.Value != entryhashes[item.Key])
                     {
                         // Looks for an audit point of that template taken at the stored CRC;
@@ -882,9 +880,9 @@ namespace Sitecore.ChangesTracker.Archiving
             using (var tr = DataApi.CreateTransaction())
             {
                 var username = Context.GetUserName();
-                // Extra info follows the user name after '|', which the per-user filter relies on.
-                if (!String.IsNullOrEmpty(info))
-                    username += "|" + info;
+                // Extra info, empty when none is given, follows the user name after '|', which the
+                // per-user filter relies on.
+                username += "|" + info;
                 var originalLocation = _database.Name + ":" + item.Paths.Path + ":" + Utility.GetItemTemplatesHash(item.Template);
                 if (TemplateManager.IsTemplate(item))
                 {
@@ -1000,11 +998,12 @@ namespace Sitecore.ChangesTracker.Archiving
 
         }
         /// <summary>
-        /// Each archived blob chunk replaces any live chunk with the same blob id before it is
-        /// inserted again.
+        /// The live chunks of each archived blob are deleted once, before its first archived chunk
+        /// is inserted again.
         /// </summary>
         private void RestoreBlobs(Guid archivalId)
         {
+            var cleared = new HashSet<Guid>();
             var statementb = new SqlStatement();
             statementb.Select = "SELECT {0}Id{1},{0}BlobId{1}, {0}Index{1}, {0}Data{1}, {0}Created{1}";
             statementb.From = "from {0}blobs{1}";
@@ -1025,7 +1024,7 @@ namespace Sitecore.ChangesTracker.Archiving
                     istbs.AddParameters(new object[] { "id", guid, "blobid", bguid, "index", index, "data", data, "created", created });
                     var statement =
                         "delete from {0}blobs{1} where {0}blobid{1}={2}blobid{3}";
-                    this._dataApi.Execute(statement, new object[] { "blobid", bguid });
+                    if (cleared.Add(bguid)) this._dataApi.Execute(statement, new object[] { "blobid", bguid });
                     _dataApi.Execute(istbs.Sql, istbs.GetParameters());
 
                 }
@@ -1235,24 +1234,24 @@ namespace Sitecore.ChangesTracker.Archiving
 
         private Guid GetGuid(string sql, object[] parameters, Guid defaultValue)
         {
-            using (var reader = this._dataApi.CreateReader(sql, parameters))
+            using (var reader = this.DataApi.CreateReader(sql, parameters))
             {
                 if (!reader.Read())
                 {
                     return defaultValue;
                 }
-                return this._dataApi.GetGuid(0, reader);
+                return this.DataApi.GetGuid(0, reader);
             }
         }
         private Int32 GetInt(string sql, object[] parameters, int defaultValue)
         {
-            using (DataProviderReader reader = this._dataApi.CreateReader(sql, parameters))
+            using (DataProviderReader reader = this.DataApi.CreateReader(sql, parameters))
             {
                 if (!reader.Read())
                 {
                     return defaultValue;
                 }
-                return this._dataApi.GetInt(0, reader);
+                return this.DataApi.GetInt(0, reader);
             }
         }
 
