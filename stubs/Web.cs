@@ -120,9 +120,6 @@ namespace Sitecore.Web.UI.Sheer
 
     public class CustomData : Dictionary<string, object>
     {
-        /// <summary>Adds the value, replacing one stored under the same key.</summary>
-        public new void Add(string key, object value) { this[key] = value; }
-
         public new object this[string key]
         {
             get

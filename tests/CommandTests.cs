@@ -19,15 +19,20 @@ namespace Sitecore.ChangesTracker.Tests
         [Fact]
         public void RestoreAsksThenPutsTheSavedStateBack()
         {
-            Item page = Create(Content, "Home", PageTemplate.ID);
-            Edit(page, "Body=Before");
-            Edit(page, "Body=After");
-            Guid point = Entries(page.ID).Single(e => e.Reason == "saved" && Archive.GetArchivedItems(e.ArchivalId, true)[0].Fields.Any(f => f.Value == "Before")).ArchivalId;
+            Item page = Create(Content, "Home", PageTemplate.ID), other = Create(Content, "Other", PageTemplate.ID);
+            foreach (Item item in new[] { page, other })
+            {
+                Edit(item, "Body=Before");
+                Edit(item, "Body=After");
+            }
+            Func<Item, Guid> before = item => Entries(item.ID).Single(e => e.Reason == "saved" && Archive.GetArchivedItems(e.ArchivalId, true)[0].Fields.Any(f => f.Value == "Before")).ArchivalId;
+            Guid point = before(page);
 
             Assert.Contains("confirm: Do you want to restore", Invoke("restore:restore", "item=" + point + ",archivename=changetracker", "no"));
             Assert.Equal("After", Master.GetItem(page.ID).Fields["Body"].Value);
-            Invoke("restore:restore", "item=" + point + ",archivename=changetracker", "yes");
+            Invoke("restore:restore", "item=" + point + "|" + before(other) + ",archivename=changetracker", "yes");
             Assert.Equal("Before", Master.GetItem(page.ID).Fields["Body"].Value);
+            Assert.Equal("Before", Master.GetItem(other.ID).Fields["Body"].Value);
             Assert.Equal("alert: Select an item first.", Invoke("restore:restore", "item=,archivename=changetracker"));
         }
 

@@ -92,7 +92,7 @@ namespace Sitecore.ChangesTracker.Commands
                 {
 
                     // This state was stored in CustomData during the first pass. With several
-                    // items selected, a second Add on the same key belongs to a later item.
+                    // items selected, it is the state of the last item checked.
                     var state = args.CustomData["entrystate"] as ChangeTrackerArchive.EntryState;
                     Assert.IsNotNull(state, "state cannot be null");
                     // A deleted template only got an alert, so nothing is restored even when the
@@ -219,7 +219,7 @@ namespace Sitecore.ChangesTracker.Commands
 
                     // Stored for the postback pass. The message and state left over after the loop
                     // come from the last item checked.
-                    args.CustomData.Add("entrystate", state);
+                    args.CustomData["entrystate"] = state;
 
                     string Name = item.Name;
 

@@ -21,7 +21,7 @@ namespace Sitecore.ChangesTracker.Commands
     {
       Assert.ArgumentNotNull(context, "context");
       // Only the first ID of a pipe-separated selection is compared.
-      string item = context.Parameters["item"].Split(new char[] { '|' })[0];
+      string item = (context.Parameters["item"] ?? string.Empty).Split(new char[] { '|' })[0];
       string arcName = context.Parameters["archivename"];
       if (string.IsNullOrEmpty(arcName))
       {
