@@ -63,21 +63,21 @@ namespace Sitecore.ChangesTracker.Tests
             Item page = Create(Content, "Home", PageTemplate.ID, "Body=Text");
             Guid point = Point(page, "saved");
             Item[] fields = PageTemplate.Children.Single().Children.ToArray();
-            Assert.Equal(ChangeTrackerArchive.ChangesLevel.Ok, Archive.CheckTemplateConsistency(point).Cahnges);
+            Assert.Equal(ChangeTrackerArchive.ChangesLevel.Ok, Archive.CheckTemplateConsistency(point).Changes);
 
             Edit(Master.GetItem(PageTemplate.ID), "__Base template=" + second.ID);
-            Assert.Equal(ChangeTrackerArchive.ChangesLevel.CriticalCanges, Archive.CheckTemplateConsistency(point).Cahnges);
+            Assert.Equal(ChangeTrackerArchive.ChangesLevel.CriticalCanges, Archive.CheckTemplateConsistency(point).Changes);
             Edit(Master.GetItem(PageTemplate.ID), "__Base template=" + first.ID);
 
             Edit(fields[0], "Type=Multi-Line Text");
-            Assert.Equal(ChangeTrackerArchive.ChangesLevel.Changed, Archive.CheckTemplateConsistency(point).Cahnges);
+            Assert.Equal(ChangeTrackerArchive.ChangesLevel.Changed, Archive.CheckTemplateConsistency(point).Changes);
             Assert.Contains("template has been changed", Invoke("restore:restore", "item=" + point + ",archivename=changetracker", "no"));
 
             Edit(fields[1], "Shared=1");
-            Assert.Equal(ChangeTrackerArchive.ChangesLevel.CriticalCanges, Archive.CheckTemplateConsistency(point).Cahnges);
+            Assert.Equal(ChangeTrackerArchive.ChangesLevel.CriticalCanges, Archive.CheckTemplateConsistency(point).Changes);
 
             Master.GetItem(PageTemplate.ID).Delete();
-            Assert.Equal(ChangeTrackerArchive.ChangesLevel.NoTemplate, Archive.CheckTemplateConsistency(point).Cahnges);
+            Assert.Equal(ChangeTrackerArchive.ChangesLevel.NoTemplate, Archive.CheckTemplateConsistency(point).Changes);
             Assert.Contains("alert: Item tmplate was deleted", Invoke("restore:restore", "item=" + point + ",archivename=changetracker"));
         }
 

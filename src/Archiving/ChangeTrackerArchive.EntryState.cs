@@ -19,7 +19,7 @@ namespace Sitecore.ChangesTracker.Archiving
 
         public class EntryState
         {
-            private ChangesLevel cahnges;
+            private ChangesLevel changes;
 
             /// <summary>
             /// The audit point that showed the difference; empty when none applies.
@@ -28,12 +28,12 @@ namespace Sitecore.ChangesTracker.Archiving
 
             public EntryState(ChangesLevel level, Guid id)
             {
-                this.cahnges = level;
+                this.changes = level;
                 this.controlPointId = id;
             }
-            public ChangesLevel Cahnges
+            public ChangesLevel Changes
             {
-                get { return this.cahnges; }
+                get { return this.changes; }
             }
             public Guid ControlPointId
             {

@@ -112,15 +112,15 @@ namespace Sitecore.ChangesTracker.Archiving
         /// Loads every archived row under the entry and groups them into one template snapshot;
         /// loadFields also pulls the field values.
         /// </summary>
-        public ArchivedTemplate GetArchivedTempate(ChangeTrackerArchiveEntry entry, bool loadFields=false)
+        public ArchivedTemplate GetArchivedTemplate(ChangeTrackerArchiveEntry entry, bool loadFields=false)
         {            
             List<ArchivedItem> items = ArchivedItem.GetItems(entry.ArchivalId, DataApi, loadFields);
             return ArchivedTemplate.Parse(entry, items);
         }
-        public ArchivedTemplate GetArchivedTempate(Guid archivalId, bool loadFields=false)
+        public ArchivedTemplate GetArchivedTemplate(Guid archivalId, bool loadFields=false)
         {
             ChangeTrackerArchiveEntry entry = this.GetSingleEntry(archivalId);
-            return GetArchivedTempate(entry, loadFields);
+            return GetArchivedTemplate(entry, loadFields);
         }
         /// <summary>
         /// Lists item ids from the Archive table for this archival id, not from the archived item
@@ -264,8 +264,8 @@ namespace Sitecore.ChangesTracker.Archiving
                         foreach (ArchivedItem ai in items)
                         {
                             EntryState isTemplateChanged = CheckTemplateConsistency(entry, db, itm, ai);
-                            if ((!forceRestore && isTemplateChanged.Cahnges == ChangesLevel.Changed) ||
-                            isTemplateChanged.Cahnges >= ChangesLevel.CriticalCanges)
+                            if ((!forceRestore && isTemplateChanged.Changes == ChangesLevel.Changed) ||
+                            isTemplateChanged.Changes >= ChangesLevel.CriticalCanges)
                             {
                                 throw new TemplateChangedException("Item tmplate was changed or deleted sicne this audit point had been created", entry.OriginalLocation);
                             }
@@ -404,7 +404,7 @@ namespace Sitecore.ChangesTracker.Archiving
                         if (tm.Count == 0)
                             continue;
                         var e = tm[0];
-                        var archTemplate = GetArchivedTempate(e, true);
+                        var archTemplate = GetArchivedTemplate(e, true);
                         var systemTemplate = TemplateManager.GetTemplate(ID.Parse(item.Key), db);
                         // A field present in the snapshot but gone from the current template is
                         // critical.
@@ -481,7 +481,7 @@ namespace Sitecore.ChangesTracker.Archiving
             foreach (ArchivedItem ai in items)
             {
                 EntryState state = this.CheckTemplateConsistency(entry, db, itm, ai);
-                if (xstate == null || xstate.Cahnges < state.Cahnges)
+                if (xstate == null || xstate.Changes < state.Changes)
                     xstate = state;
             }
             return xstate;
@@ -931,7 +931,7 @@ namespace Sitecore.ChangesTracker.Archiving
                     // UTC time.
                     string arg = Sitecore.ChangesTracker.Configuration.Settings.RestoreItemCreatedDate ? "{0}Created{1}" : "{2}now{3}";
 
-                    string arg2 = Sitecore.ChangesTracker.Configuration.Settings.ResoreItemUpdatedDate ? ",{0}Updated{1}" : ",{2}now{3}";
+                    string arg2 = Sitecore.ChangesTracker.Configuration.Settings.RestoreItemUpdatedDate ? ",{0}Updated{1}" : ",{2}now{3}";
 
                     var stm = "INSERT INTO " + arr[0] + " ({0}Id{1}, {0}ItemId{1}, " + arr[1] + " {0}FieldId{1}, {0}Value{1}, {0}Created{1}, {0}Updated{1} ) " +
                         "SELECT {0}RowId{1}, {0}ItemId{1}, " + arr[1] + " {0}FieldId{1}, {0}Value{1}, " +
@@ -971,7 +971,7 @@ namespace Sitecore.ChangesTracker.Archiving
 
                     var created = Sitecore.ChangesTracker.Configuration.Settings.RestoreItemCreatedDate ? this.DataApi.GetDateTime(5, reader) : DateTime.UtcNow;
 
-                    var updated = Sitecore.ChangesTracker.Configuration.Settings.ResoreItemUpdatedDate ? this.DataApi.GetDateTime(6, reader) : DateTime.UtcNow;
+                    var updated = Sitecore.ChangesTracker.Configuration.Settings.RestoreItemUpdatedDate ? this.DataApi.GetDateTime(6, reader) : DateTime.UtcNow;
                     var version = this.DataApi.GetInt(7, reader);
 
                     // Turns column tokens into parameter tokens, so "{0}Language{1}, " becomes the

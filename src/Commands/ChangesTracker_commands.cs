@@ -97,7 +97,7 @@ namespace Sitecore.ChangesTracker.Commands
                     Assert.IsNotNull(state, "state cannot be null");
                     // A deleted template only got an alert, so nothing is restored even when the
                     // answer is "yes".
-                    if (state.Cahnges == ChangeTrackerArchive.ChangesLevel.NoTemplate)
+                    if (state.Changes == ChangeTrackerArchive.ChangesLevel.NoTemplate)
                         return;
 
                     var archive = ArchiveManager.Providers["changetracker"].GetArchive(args.Parameters["archivename"], Context.ContentDatabase) as ChangeTrackerArchive;
@@ -105,7 +105,7 @@ namespace Sitecore.ChangesTracker.Commands
 
                     // A "yes" on critical changes opens the template comparer instead of
                     // restoring.
-                    if (state.Cahnges == ChangeTrackerArchive.ChangesLevel.CriticalCanges)
+                    if (state.Changes == ChangeTrackerArchive.ChangesLevel.CriticalCanges)
                     {
                         var comparePage = new UrlString(UIUtil.GetUri("control:Sitecore.ChangesTracker.UI.TemplateComparer"));
                         comparePage.Add("arcid", state.ControlPointId.ToString());
@@ -194,7 +194,7 @@ namespace Sitecore.ChangesTracker.Commands
                     {
                         state = archive.CheckTemplateConsistency(item);
 
-                        switch (state.Cahnges)
+                        switch (state.Changes)
                         {
                             case ChangeTrackerArchive.ChangesLevel.Ok:
                                 strMsg = "Do you want to restore selected item(s)?";
@@ -225,7 +225,7 @@ namespace Sitecore.ChangesTracker.Commands
 
                     // A deleted template can't be restored at all, so the user gets an alert
                     // rather than a yes/no question.
-                    if (state.Cahnges == ChangeTrackerArchive.ChangesLevel.NoTemplate)
+                    if (state.Changes == ChangeTrackerArchive.ChangesLevel.NoTemplate)
                     {
                         SheerResponse.Alert(strMsg);
                     }

@@ -26,7 +26,7 @@ namespace Sitecore.ChangesTracker.Configuration
             }
         }
 
-        public static bool ResoreItemUpdatedDate
+        public static bool RestoreItemUpdatedDate
         {
             get
             {

@@ -33,12 +33,12 @@ namespace Sitecore.ChangesTracker.UI
 
             // The archive keeps no editor per version, so each version shows the audit point's user
             // and the last update of its rows.
-            string language = e.ControlPointItem.Lnaguage;
+            string language = e.ControlPointItem.Language;
             var versions = archived.Fields.Where(f => f.SharingType == "versioned" && f.Language == language).GroupBy(f => f.Version).OrderBy(g => g.Key)
                 .Select(g => g.Key + "|" + g.Max(f => f.Updated).ToString("yyyyMMddTHHmmss") + "|" + entry.ArchivedBy);
             WebUtil.SetSessionValue("versions", string.Join("|", versions));
 
-            Item item = Context.ContentDatabase.GetItem(entry.ItemId, Language.Parse(e.DbItem.Lnaguage), Sitecore.Data.Version.Parse(e.DbItem.Version.ToString()));
+            Item item = Context.ContentDatabase.GetItem(entry.ItemId, Language.Parse(e.DbItem.Language), Sitecore.Data.Version.Parse(e.DbItem.Version.ToString()));
             new ComparerPreview().RenderComparer(item, archived, this.ContentEditor, e.ControlPointItem, entry);
         }
 

@@ -53,10 +53,10 @@ namespace Sitecore.ChangesTracker.UI
         string dbVerNode = WebUtil.GetSessionString("arc_ver_db", "0");
         string cpLangNode = WebUtil.GetSessionString("arc_lang_cp", Sitecore.Context.ContentLanguage.Name);
         string cpVerNode = WebUtil.GetSessionString("arc_ver_cp", "0");
-        var compararerEventArgs = new ComparerEventArgs(new ViewItemInfo(dbLangNode, Convert.ToInt32(dbVerNode)),
+        var comparerEventArgs = new ComparerEventArgs(new ViewItemInfo(dbLangNode, Convert.ToInt32(dbVerNode)),
           new ViewItemInfo(cpLangNode, Convert.ToInt32(cpVerNode)), new Guid(archiveId));
         Sitecore.Reflection.ReflectionUtil.CallMethod(CodeBeside, "OnPreRendered", true,
-                                                      true, compararerEventArgs);
+                                                      true, comparerEventArgs);
       }
     }
 

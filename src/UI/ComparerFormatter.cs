@@ -77,11 +77,11 @@ namespace Sitecore.ChangesTracker.UI
             }
             else if (field.TemplateField.IsUnversioned)
             {
-                af = arcItem.Fields.FirstOrDefault(f => f.SharingType == "unversioned" && f.FieldId == field.TemplateField.ID.ToGuid() && controlPoint.Lnaguage == f.Language);
+                af = arcItem.Fields.FirstOrDefault(f => f.SharingType == "unversioned" && f.FieldId == field.TemplateField.ID.ToGuid() && controlPoint.Language == f.Language);
             }
             else 
             {
-                var res = arcItem.Fields.Where(f => f.FieldId == field.TemplateField.ID.ToGuid() && f.SharingType == "versioned" && f.Language == controlPoint.Lnaguage).ToList();
+                var res = arcItem.Fields.Where(f => f.FieldId == field.TemplateField.ID.ToGuid() && f.SharingType == "versioned" && f.Language == controlPoint.Language).ToList();
                 if (res.Count > 0)
                 {
                     int version = controlPoint.Version;
@@ -92,7 +92,7 @@ namespace Sitecore.ChangesTracker.UI
                         version = res.Where(f => f.FieldId == field.TemplateField.ID.ToGuid()).Max(fld => fld.Version);
                     }
 
-                    af = res.FirstOrDefault(f => controlPoint.Lnaguage == f.Language && version == f.Version);
+                    af = res.FirstOrDefault(f => controlPoint.Language == f.Language && version == f.Version);
                 }
             }
 

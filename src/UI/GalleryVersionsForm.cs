@@ -77,7 +77,7 @@ namespace Sitecore.ChangesTracker.UI
 
                         // With no version chosen yet, the highest version number in the change
                         // point is the one marked as current.
-                        string strCPVer = WebUtil.GetSessionString("arc_ver_cp", GetLayestVersion(archiveVersions));
+                        string strCPVer = WebUtil.GetSessionString("arc_ver_cp", GetLatestVersion(archiveVersions));
                         // Steps three at a time and stops while fewer than three values are left,
                         // so a trailing partial triple is ignored.
                         for (int i = 0; i < archiveVersions.Count - 2; i = i + 3)
@@ -118,7 +118,7 @@ namespace Sitecore.ChangesTracker.UI
         }
 
         // Update1 - method has been added (Get the last edited version of history)
-        private string GetLayestVersion(StringList versions)
+        private string GetLatestVersion(StringList versions)
         {
             int VerMax = 0;
             // Reads only the first value of each triple. An empty list returns "0", and a version

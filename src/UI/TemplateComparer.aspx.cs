@@ -80,7 +80,7 @@ namespace Sitecore.ChangesTracker.UI {
       // postback.
       if (!Sitecore.Context.ClientPage.IsEvent)
       {
-        template = this.Archive.GetArchivedTempate(this.ArchivalId, true);
+        template = this.Archive.GetArchivedTemplate(this.ArchivalId, true);
 
         Assert.IsNotNull(template, "archived template cannot be null");
 

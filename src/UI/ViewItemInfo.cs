@@ -8,18 +8,18 @@ namespace Sitecore.ChangesTracker.UI
     /// </summary>
     public class ViewItemInfo
     {
-        string lnaguage;
+        string language;
         int version;
 
         public ViewItemInfo(string language, int version)
         {
-            this.lnaguage = language;
+            this.language = language;
             this.version = version;
         }
 
-        public string Lnaguage
+        public string Language
         {
-            get { return lnaguage; }
+            get { return language; }
         }
         public int Version
         {
