@@ -31,7 +31,7 @@ namespace Sitecore.ChangesTracker.Tasks
             // matched for removal.
             query.ArchiveDateEnd = DateTime.Today.AddDays(-daystokeep);
 
-            // Update1 - clean all databases
+            // Cleans all databases.
             foreach (var db in Factory.GetDatabases())
             {
                 Sitecore.Data.Archiving.Archive archive = provider.GetArchive("changetracker", db);

@@ -64,7 +64,7 @@ namespace Sitecore.ChangesTracker.UI
 
                 if (strView == "_cp")
                 {
-                    // Update1 - Control Point info
+                    // The audit point's versions
                     string strArchVerList = WebUtil.GetSessionString("versions");
                     if (!string.IsNullOrEmpty(strArchVerList))
                     {
@@ -117,7 +117,7 @@ namespace Sitecore.ChangesTracker.UI
             version["Click"] = string.Format(command + "(language={0},version={1})", currentLanguage, Version);
         }
 
-        // Update1 - method has been added (Get the last edited version of history)
+        // Gets the last edited version of the history.
         private string GetLatestVersion(StringList versions)
         {
             int VerMax = 0;
