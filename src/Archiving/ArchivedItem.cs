@@ -36,7 +36,7 @@ namespace Sitecore.ChangesTracker.Archiving {
       statement.Select = "select {0}Name{1}, {0}TemplateId{1}, {0}masterId{1}, {0}parentId{1}, {0}created{1}, {0}updated{1}, {0}itemId{1}";
       statement.Where = "where {0}archivalid{1}={2}archivalid{3}";
       statement.From = "from {0}archiveditems{1}";
-      statement.AddParameter("archivalid", (object) archivalId);
+      statement.AddParameter("archivalid", archivalId);
 
       var items = new List<ArchivedItem>();
       using(var reader = api.CreateReader(statement.Sql, statement.GetParameters())) {

@@ -139,8 +139,7 @@ namespace Sitecore.ChangesTracker.Archiving
             return items;
         }
         /// <summary>
-        /// Returns null when no row matches. The passed-in archivalId, not the value read back,
-        /// goes into the entry.
+        /// Returns null when no row matches.
         /// </summary>
         public ChangeTrackerArchiveEntry GetSingleEntry(Guid archivalId)
         {
@@ -149,18 +148,15 @@ namespace Sitecore.ChangesTracker.Archiving
             SqlStatement statement = this.GetSelectStatement(query, "{0}ArchivalId{1}, {0}ItemId{1}, {0}ParentId{1}, {0}Name{1}, {0}OriginalLocation{1}, {0}ArchiveDate{1}, {0}ArchivedBy{1}");
             using (DataProviderReader reader = DataApi.CreateReader(statement.Sql, statement.GetParameters()))
             {
-                ChangeTrackerArchiveEntry entry;
                 if (reader.Read())
                 {
-                    Guid archivalId2 = DataApi.GetGuid(0, reader);
                     ID itemId = new ID(DataApi.GetGuid(1, reader));
                     ID parentID = new ID(DataApi.GetGuid(2, reader));
                     string name = DataApi.GetString(3, reader);
                     string originallocation = DataApi.GetString(4, reader);
                     DateTime archiveDate = DataApi.GetDateTime(5, reader);
                     string archivedBy = DataApi.GetString(6, reader);
-                    entry = new ChangeTrackerArchiveEntry(archivalId, itemId, parentID, name, originallocation, archiveDate, archivedBy, this.Name, _database);
-                    return entry;
+                    return new ChangeTrackerArchiveEntry(archivalId, itemId, parentID, name, originallocation, archiveDate, archivedBy, this.Name, _database);
                 }
                 return null;
             }
@@ -585,8 +581,7 @@ namespace Sitecore.ChangesTracker.Archiving
 
         public virtual List<ArchivedItem> GetArchivedItems(Guid archivalId, bool loadFields = false)
         {
-            var items = ArchivedItem.GetItems(archivalId, DataApi, loadFields);
-            return items;
+            return ArchivedItem.GetItems(archivalId, DataApi, loadFields);
         }
 
 

@@ -79,8 +79,7 @@ namespace Sitecore.ChangesTracker.Archiving
             {
                 // Only template change points carry a fifth CRC part; item change points return
                 // null.
-                string crc = IsTemplate ? base.OriginalLocation.Split(':')[4] : null;
-                return crc;
+                return IsTemplate ? base.OriginalLocation.Split(':')[4] : null;
             }
         }
 

@@ -221,8 +221,6 @@ namespace Sitecore.ChangesTracker.Commands
                     // come from the last item checked.
                     args.CustomData["entrystate"] = state;
 
-                    string Name = item.Name;
-
                     // A deleted template can't be restored at all, so the user gets an alert
                     // rather than a yes/no question.
                     if (state.Changes == ChangeTrackerArchive.ChangesLevel.NoTemplate)
@@ -231,7 +229,7 @@ namespace Sitecore.ChangesTracker.Commands
                     }
                     else
                     {
-                        SheerResponse.Confirm(Translate.Text(strMsg, Name));
+                        SheerResponse.Confirm(Translate.Text(strMsg, item.Name));
                     }
 
 
@@ -295,12 +293,8 @@ namespace Sitecore.ChangesTracker.Commands
         public override void Execute(CommandContext context)
         {
             Assert.ArgumentNotNull(context, "context");
-            string afDateKey = "cht_edate";
-
-            DateTime dtCurEDate;
-            DateTime dtCurDate = System.DateTime.Now;
-            DateTime dtPrevEDate = WebUtil.GetSessionDateTime(afDateKey, dtCurDate.Date);
-            dtCurEDate = dtPrevEDate.AddDays(1);
+            DateTime dtPrevEDate = WebUtil.GetSessionDateTime("cht_edate", DateTime.Now.Date);
+            DateTime dtCurEDate = dtPrevEDate.AddDays(1);
 
             DateTime dtCurSDate = WebUtil.GetSessionDateTime("cht_sdate", DateTime.Now.Date);
 

@@ -36,7 +36,7 @@ namespace Sitecore.ChangesTracker.Commands
 
       // The provider is always looked up as "changetracker"; the archive name from the parameters
       // only picks the archive. A non-GUID item ID throws here.
-      ChangeTrackerArchiveEntry entry = ((ChangeTrackerArchive)(ArchiveManager.Providers["changetracker"] as ChangeTrackerArchiveProvider).GetArchive(arcName, Context.ContentDatabase)).GetSingleEntry(new Guid(item));
+      ChangeTrackerArchiveEntry entry = ((ChangeTrackerArchive)ArchiveManager.Providers["changetracker"].GetArchive(arcName, Context.ContentDatabase)).GetSingleEntry(new Guid(item));
       if (entry == null)
       {
         SheerResponse.Alert("Item not found.");

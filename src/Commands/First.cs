@@ -18,15 +18,10 @@ namespace Sitecore.ChangesTracker.Commands
         {
             Assert.ArgumentNotNull(context, "context");
 
-            var valSessionKey = "cht_edate";
-            var MaxDate = DateTime.Now;
-            DateTime curDate, minDate;
-
             // With no stored end date, today is used, so the first press sets yesterday.
-            var valSessionValue = WebUtil.GetSessionDateTime(valSessionKey, MaxDate.Date);
-            curDate = valSessionValue.AddDays(-1);
+            var curDate = WebUtil.GetSessionDateTime("cht_edate", DateTime.Now.Date).AddDays(-1);
 
-            minDate = WebUtil.GetSessionDateTime("cht_sdate", DateTime.Now.Date);
+            var minDate = WebUtil.GetSessionDateTime("cht_sdate", DateTime.Now.Date);
             // An end day before the start day is refused and nothing is stored; with both at day
             // 10, day 9 fails and the end stays at day 10.
             if (curDate < minDate)
@@ -112,8 +107,7 @@ namespace Sitecore.ChangesTracker.Commands
                     return;
                 }
 
-                var name = entry.Name;
-                SheerResponse.Confirm(Translate.Text("Are you sure you want to permanently delete audit point \"{0}\"?", name));
+                SheerResponse.Confirm(Translate.Text("Are you sure you want to permanently delete audit point \"{0}\"?", entry.Name));
             }
             else
             {

@@ -14,10 +14,8 @@ namespace Sitecore.ChangesTracker.Commands
     {
       Assert.ArgumentNotNull(context, "context");
 
-      string fieldStart = "cht_sdate";
-      DateTime currValue = DateTime.Now;
       // Defaults to today when no start date is in the session.
-      DateTime currStartDate = WebUtil.GetSessionDateTime(fieldStart, currValue.Date);
+      DateTime currStartDate = WebUtil.GetSessionDateTime("cht_sdate", DateTime.Now.Date);
       DateTime newStartDate = currStartDate.AddDays(1);
 
       DateTime endDate = WebUtil.GetSessionDateTime("cht_edate", DateTime.Now.Date);

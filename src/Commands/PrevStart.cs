@@ -19,9 +19,8 @@ namespace Sitecore.ChangesTracker.Commands
       Assert.ArgumentNotNull(context, "context");
 
       // get current start date
-      string datePrefix = "cht_sdate";
       // With no stored start date, today is used.
-      DateTime originalFromDate = WebUtil.GetSessionDateTime(datePrefix, DateTime.Now.Date);
+      DateTime originalFromDate = WebUtil.GetSessionDateTime("cht_sdate", DateTime.Now.Date);
 
       DateTime newFromDate = originalFromDate.AddDays(-1);
 

@@ -17,7 +17,7 @@ namespace Sitecore.ChangesTracker.Commands
     {
         public override void Execute(CommandContext context)
         {
-            Sitecore.Diagnostics.Assert.ArgumentNotNull((object)context, "context");
+            Sitecore.Diagnostics.Assert.ArgumentNotNull(context, "context");
             string rootItemId = WebUtil.GetQueryString("id");
 
             // With no "id" in the query string, the item comes from the posted "__CurrentItem"
@@ -36,7 +36,7 @@ namespace Sitecore.ChangesTracker.Commands
                 // An id that does not parse skips tracking without an error.
                 if (ID.TryParse(rootItemId, out resID1))
                 {
-                    Sitecore.Data.Templates.Template Templateitem = Sitecore.Data.Managers.TemplateManager.GetTemplate((ID)resID1, Sitecore.Context.ContentDatabase);
+                    Sitecore.Data.Templates.Template Templateitem = Sitecore.Data.Managers.TemplateManager.GetTemplate(resID1, Sitecore.Context.ContentDatabase);
                     // The id may belong to a field, section or similar part of a template rather
                     // than the template itself; the owning template is then found and tracked
                     // instead.

@@ -36,7 +36,7 @@ namespace Sitecore.ChangesTracker.Tasks
             {
                 Sitecore.Data.Archiving.Archive archive = provider.GetArchive("changetracker", db);
                 // Databases without a "changetracker" archive are skipped.
-                if (archive != null) ((ChangeTrackerArchive)archive).RemoveEntries(query);
+                if (archive != null) archive.RemoveEntries(query);
             }
                 
 
