@@ -1313,7 +1313,7 @@ namespace Sitecore.ChangesTracker.Archiving
                 ReaderWriterLock @lock = this._database.DataManager.DataEngine.ItemAccessLock;
                 if (!@lock.IsReaderLockHeld)
                 {
-                    @lock.AcquireWriterLock(-1);
+                    @lock.AcquireWriterLock(Timeout.Infinite);
                 }
 
                 try
