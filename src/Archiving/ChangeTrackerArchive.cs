@@ -259,9 +259,9 @@ namespace Sitecore.ChangesTracker.Archiving
                         // rows.
                         foreach (ArchivedItem ai in items)
                         {
-                            EntryState isTemplateChanged = CheckTemplateConsistency(entry, db, itm, ai);
-                            if ((!forceRestore && isTemplateChanged.Changes == ChangesLevel.Changed) ||
-                            isTemplateChanged.Changes >= ChangesLevel.CriticalCanges)
+                            EntryState state = CheckTemplateConsistency(entry, db, itm, ai);
+                            if ((!forceRestore && state.Changes == ChangesLevel.Changed) ||
+                            state.Changes >= ChangesLevel.CriticalCanges)
                             {
                                 throw new TemplateChangedException("Item tmplate was changed or deleted sicne this audit point had been created", entry.OriginalLocation);
                             }
@@ -381,8 +381,8 @@ namespace Sitecore.ChangesTracker.Archiving
                     return new EntryState(ChangesLevel.NoTemplate, Guid.Empty);
                 // The hash string looks like "id_crc|id_crc"; equal strings mean the template
                 // chain is unchanged.
-                var Hash = Utility.GetItemTemplatesHash(template);
-                if (Hash.Equals(entry.Templates)) return new EntryState(ChangesLevel.Ok, Guid.Empty);
+                var hash = Utility.GetItemTemplatesHash(template);
+                if (hash.Equals(entry.Templates)) return new EntryState(ChangesLevel.Ok, Guid.Empty);
                 Dictionary<string, string> systemhashes = ChangeTrackerArchive.GetHashesFromString(Utility.GetItemTemplatesHash(template));
                 Dictionary<string, string> entryhashes = ChangeTrackerArchive.GetHashesFromString(entry.Templates);
                 // A different number or set of templates in the chain counts as critical.
@@ -453,13 +453,13 @@ namespace Sitecore.ChangesTracker.Archiving
         /// </summary>
         private static Dictionary<string, string> GetHashesFromString(string hash)
         {
-            Dictionary<string, string> dictionary1 = new Dictionary<string, string>();
-            foreach (string str1 in hash.Split('|'))
+            Dictionary<string, string> hashes = new Dictionary<string, string>();
+            foreach (string pair in hash.Split('|'))
             {
-                var th = str1.Split('_');
-                dictionary1.Add(th[0], th[1]);
+                var parts = pair.Split('_');
+                hashes.Add(parts[0], parts[1]);
             }
-            return dictionary1;
+            return hashes;
         }
 
 
@@ -473,14 +473,14 @@ namespace Sitecore.ChangesTracker.Archiving
             Database db = Factory.GetDatabase(entry.Database);
             Item itm = db.GetItem(ID.Parse(entry.ItemId));
             var items = GetArchivedItems(entry.ArchivalId);
-            EntryState xstate = null;
+            EntryState worst = null;
             foreach (ArchivedItem ai in items)
             {
                 EntryState state = this.CheckTemplateConsistency(entry, db, itm, ai);
-                if (xstate == null || xstate.Changes < state.Changes)
-                    xstate = state;
+                if (worst == null || worst.Changes < state.Changes)
+                    worst = state;
             }
-            return xstate;
+            return worst;
         }
 
         public EntryState CheckTemplateConsistency(Guid archivalId)
@@ -912,25 +912,25 @@ namespace Sitecore.ChangesTracker.Archiving
         /// </summary>
         private void RestoreFieldData(Guid archivalId, string databaseName)
         {
-            string[] strArray = new string[] { "{0}SharedFields{1}", string.Empty, "shared", "{0}UnversionedFields{1}", "{0}Language{1}, ", "unversioned", "{0}VersionedFields{1}", "{0}Language{1}, {0}Version{1}, ", "versioned" };
+            string[] tables = new string[] { "{0}SharedFields{1}", string.Empty, "shared", "{0}UnversionedFields{1}", "{0}Language{1}, ", "unversioned", "{0}VersionedFields{1}", "{0}Language{1}, {0}Version{1}, ", "versioned" };
 
 
-            for (int i = 0; i < (strArray.Length - 2); i += 3)
+            for (int i = 0; i < (tables.Length - 2); i += 3)
             {
 
-                string[] arr = new string[] { strArray[i], strArray[i + 1], strArray[i + 2] };
+                string[] arr = new string[] { tables[i], tables[i + 1], tables[i + 2] };
                 if (this.UseExternalDataApi) RestoreFieldDataExternal(archivalId, arr[0], arr[1], arr[2]);
                 else
                 {
                     // When original dates are not kept, the "now" parameter supplies the current
                     // UTC time.
-                    string arg = Sitecore.ChangesTracker.Configuration.Settings.RestoreItemCreatedDate ? "{0}Created{1}" : "{2}now{3}";
+                    string createdValue = Sitecore.ChangesTracker.Configuration.Settings.RestoreItemCreatedDate ? "{0}Created{1}" : "{2}now{3}";
 
-                    string arg2 = Sitecore.ChangesTracker.Configuration.Settings.RestoreItemUpdatedDate ? ",{0}Updated{1}" : ",{2}now{3}";
+                    string updatedValue = Sitecore.ChangesTracker.Configuration.Settings.RestoreItemUpdatedDate ? ",{0}Updated{1}" : ",{2}now{3}";
 
                     var stm = "INSERT INTO " + arr[0] + " ({0}Id{1}, {0}ItemId{1}, " + arr[1] + " {0}FieldId{1}, {0}Value{1}, {0}Created{1}, {0}Updated{1} ) " +
                         "SELECT {0}RowId{1}, {0}ItemId{1}, " + arr[1] + " {0}FieldId{1}, {0}Value{1}, " +
-                        arg + arg2 + " FROM {0}ArchivedFields{1} WHERE {0}ArchivalId{1} = {2}archivalId{3} AND {0}SharingType{1} = {2}sharingType{3}";
+                        createdValue + updatedValue + " FROM {0}ArchivedFields{1} WHERE {0}ArchivalId{1} = {2}archivalId{3} AND {0}SharingType{1} = {2}sharingType{3}";
                     this._dataApi.Execute(stm, new object[] { "archivalId", archivalId, "sharingType", arr[2], "now", DateTime.UtcNow });
 
                 }
@@ -942,13 +942,13 @@ namespace Sitecore.ChangesTracker.Archiving
         /// then restores blobs.
         /// </summary>
         private void RestoreFieldDataExternal(Guid archivalId,
-          string str, string str2, string str3)
+          string table, string keyColumns, string sharingType)
         {
             string statement =
                 "SELECT {0}RowId{1}, {0}ItemId{1}, {0}Language{1}, {0}FieldId{1}, {0}Value{1}, {0}Created{1}, {0}Updated{1},{0}version{1} FROM {0}ArchivedFields{1}" +
                 " WHERE {0}ArchivalId{1} = {2}archivalId{3} AND {0}SharingType{1} = {2}sharingType{3}";
             var reader
-                = this.DataApi.CreateReader(statement, new object[] { "archivalId", archivalId, "SharingType", str3 });
+                = this.DataApi.CreateReader(statement, new object[] { "archivalId", archivalId, "SharingType", sharingType });
             using (reader)
             {
                 while (reader.Read())
@@ -971,20 +971,20 @@ namespace Sitecore.ChangesTracker.Archiving
 
                     // Turns column tokens into parameter tokens, so "{0}Language{1}, " becomes the
                     // Language parameter.
-                    var statement1 = str2.Replace("{0}", "{2}").Replace("{1}", "{3}");
-                    var stm1 = " INSERT INTO " + str + " ({0}Id{1}, {0}ItemId{1}, " + str2 + " {0}FieldId{1}, {0}Value{1}, {0}Created{1}, {0}Updated{1}";
+                    var keyParameters = keyColumns.Replace("{0}", "{2}").Replace("{1}", "{3}");
+                    var stm = " INSERT INTO " + table + " ({0}Id{1}, {0}ItemId{1}, " + keyColumns + " {0}FieldId{1}, {0}Value{1}, {0}Created{1}, {0}Updated{1}";
 
-                    stm1 += ") values({2}Id{3}, {2}ItemId{3}";
+                    stm += ") values({2}Id{3}, {2}ItemId{3}";
 
-                    if (!string.IsNullOrEmpty(statement1))
+                    if (!string.IsNullOrEmpty(keyParameters))
                     {
                         // Drops the trailing comma of the column list so the values list stays
                         // well formed.
-                        stm1 += "," + statement1.Remove(str2.LastIndexOf(','), 1);
+                        stm += "," + keyParameters.Remove(keyColumns.LastIndexOf(','), 1);
                     }
-                    stm1 += ",{2}FieldId{3},{2}Value{3}, {2}Created{3}, {2}Updated{3}";
-                    stm1 += ")";
-                    _dataApi.Execute(stm1, new object[] { "Id", guid, "ItemId", itemid, "Language", lang, "FieldId", fldid, "Value", val, "Created", created, "Updated", updated, "Version", version });
+                    stm += ",{2}FieldId{3},{2}Value{3}, {2}Created{3}, {2}Updated{3}";
+                    stm += ")";
+                    _dataApi.Execute(stm, new object[] { "Id", guid, "ItemId", itemid, "Language", lang, "FieldId", fldid, "Value", val, "Created", created, "Updated", updated, "Version", version });
                 }
             }
 
@@ -999,28 +999,28 @@ namespace Sitecore.ChangesTracker.Archiving
         private void RestoreBlobs(Guid archivalId)
         {
             var cleared = new HashSet<Guid>();
-            var statementb = new SqlStatement();
-            statementb.Select = "SELECT {0}Id{1},{0}BlobId{1}, {0}Index{1}, {0}Data{1}, {0}Created{1}";
-            statementb.From = "from {0}blobs{1}";
-            statementb.Where = "where {0}archivalid{1}={2}archivalid{3}";
-            statementb.AddParameter("archivalid", archivalId);
-            using (var rdrbs = DataApi.CreateReader(statementb.Sql, statementb.GetParameters()))
+            var select = new SqlStatement();
+            select.Select = "SELECT {0}Id{1},{0}BlobId{1}, {0}Index{1}, {0}Data{1}, {0}Created{1}";
+            select.From = "from {0}blobs{1}";
+            select.Where = "where {0}archivalid{1}={2}archivalid{3}";
+            select.AddParameter("archivalid", archivalId);
+            using (var reader = DataApi.CreateReader(select.Sql, select.GetParameters()))
             {
-                while (rdrbs.Read())
+                while (reader.Read())
                 {
-                    var guid = DataApi.GetGuid(0, rdrbs);
-                    var bguid = DataApi.GetGuid(1, rdrbs);
-                    var index = DataApi.GetInt(2, rdrbs);
-                    var data = rdrbs.InnerReader.GetValue(3) as byte[];
-                    var created = DataApi.GetDateTime(4, rdrbs);
-                    var istbs = new SqlStatement();
-                    istbs.Select = "insert into {0}blobs{1} ({0}id{1}, {0}BlobId{1}, {0}Index{1}, {0}Data{1}, {0}Created{1}) ";
-                    istbs.From = "values ({2}id{3}, {2}blobid{3}, {2}index{3}, {2}data{3}, {2}created{3})";
-                    istbs.AddParameters(new object[] { "id", guid, "blobid", bguid, "index", index, "data", data, "created", created });
+                    var guid = DataApi.GetGuid(0, reader);
+                    var blobId = DataApi.GetGuid(1, reader);
+                    var index = DataApi.GetInt(2, reader);
+                    var data = reader.InnerReader.GetValue(3) as byte[];
+                    var created = DataApi.GetDateTime(4, reader);
+                    var insert = new SqlStatement();
+                    insert.Select = "insert into {0}blobs{1} ({0}id{1}, {0}BlobId{1}, {0}Index{1}, {0}Data{1}, {0}Created{1}) ";
+                    insert.From = "values ({2}id{3}, {2}blobid{3}, {2}index{3}, {2}data{3}, {2}created{3})";
+                    insert.AddParameters(new object[] { "id", guid, "blobid", blobId, "index", index, "data", data, "created", created });
                     var statement =
                         "delete from {0}blobs{1} where {0}blobid{1}={2}blobid{3}";
-                    if (cleared.Add(bguid)) this._dataApi.Execute(statement, new object[] { "blobid", bguid });
-                    _dataApi.Execute(istbs.Sql, istbs.GetParameters());
+                    if (cleared.Add(blobId)) this._dataApi.Execute(statement, new object[] { "blobid", blobId });
+                    _dataApi.Execute(insert.Sql, insert.GetParameters());
 
                 }
             }
@@ -1043,21 +1043,21 @@ namespace Sitecore.ChangesTracker.Archiving
             if (this.UseExternalDataApi) RestoreItemDataExternal(archivalId, itemId);
             else
             {
-                string str =
+                string statement =
                     " INSERT INTO {0}Items{1} ({0}ID{1}, {0}Name{1}, {0}TemplateID{1}, {0}MasterID{1}, {0}ParentID{1}, {0}Created{1}, {0}Updated{1}) " +
                     "SELECT {0}ItemId{1}, {0}Name{1},  {0}TemplateID{1}, {0}MasterID{1}, {0}ParentID{1}, {0}Created{1}, {0}Updated{1} FROM {0}ArchivedItems{1}" +
                     " WHERE {0}ArchivalId{1} = {2}archivalId{3} and {0}ItemId{1}={2}itemid{3}";
-                this._dataApi.Execute(str, new object[] { "archivalId", archivalId, "itemid", itemId });
+                this._dataApi.Execute(statement, new object[] { "archivalId", archivalId, "itemid", itemId });
 
             }
         }
 
         private void RestoreItemDataExternal(Guid archivalId, Guid itemId)
         {
-            string str = "SELECT {0}ItemId{1}, {0}Name{1}, {0}TemplateID{1}, {0}MasterID{1}, {0}ParentID{1}, {0}Created{1}, {0}Updated{1}" +
+            string statement = "SELECT {0}ItemId{1}, {0}Name{1}, {0}TemplateID{1}, {0}MasterID{1}, {0}ParentID{1}, {0}Created{1}, {0}Updated{1}" +
                          " FROM {0}ArchivedItems{1} WHERE {0}ArchivalId{1} = {2}archivalId{3} and {0}ItemId{1}={2}itemid{3}";
             var reader
-                = this.DataApi.CreateReader(str, new object[] { "archivalId", archivalId, "itemid", itemId });
+                = this.DataApi.CreateReader(statement, new object[] { "archivalId", archivalId, "itemid", itemId });
             using (reader)
             {
                 while (reader.Read())
@@ -1117,24 +1117,24 @@ namespace Sitecore.ChangesTracker.Archiving
                 }
             }
         }
-        private void ArchiveFieldDataExternal(Item item, Guid archivalId, string str3, string str2, string str, string str4)
+        private void ArchiveFieldDataExternal(Item item, Guid archivalId, string versionColumn, string languageColumn, string table, string sharingType)
         {
-            string str5 =
-                "SELECT {0}Id{1}, {0}ItemId{1}," + str2 + ", " + str3 +
-                ", {0}FieldId{1}, {0}Value{1}, {0}Created{1}, {0}Updated{1} FROM {0}" + str +
+            string statement =
+                "SELECT {0}Id{1}, {0}ItemId{1}," + languageColumn + ", " + versionColumn +
+                ", {0}FieldId{1}, {0}Value{1}, {0}Created{1}, {0}Updated{1} FROM {0}" + table +
                 "{1} WHERE {0}ItemId{1} = {2}itemId{3}";
             var transaction = this.DataApi.CreateTransaction();
             using (transaction)
             {
                 var bvals = new List<string>();
                 var reader
-                    = this._dataApi.CreateReader(str5, new object[] { "itemId", item.ID.ToGuid() });
+                    = this._dataApi.CreateReader(statement, new object[] { "itemId", item.ID.ToGuid() });
                 using (reader)
                 {
                     while (reader.Read())
                     {
-                        var result = this._dataApi.GetGuid(0, reader);
-                        var result2 = this._dataApi.GetGuid(1, reader);
+                        var rowId = this._dataApi.GetGuid(0, reader);
+                        var itemId = this._dataApi.GetGuid(1, reader);
                         string lang = this._dataApi.GetString(2, reader);
                         int version = this._dataApi.GetInt(3, reader);
                         Guid fieldid = this._dataApi.GetGuid(4, reader);
@@ -1146,7 +1146,7 @@ namespace Sitecore.ChangesTracker.Archiving
                         Field field = item.Fields[ID.Parse(fieldid)];
                         if (field.IsBlobField && Sitecore.ChangesTracker.Configuration.Settings.ArchiveBlobData) bvals.Add(val);
                         string stmt = " INSERT INTO {0}ArchivedFields{1} ({0}RowId{1}, {0}ArchivalId{1}, {0}SharingType{1}, {0}ItemId{1}, {0}Language{1}, {0}Version{1}, {0}FieldId{1}, {0}Value{1}, {0}Created{1}, {0}Updated{1}) values({2}Id{3},{2}archivalId{3},{2}sharingType{3},{2}ItemId{3},{2}Language{3},{2}Version{3},{2}FieldId{3}, {2}Value{3}, {2}Created{3}, {2}Updated{3})";
-                        this.DataApi.Execute(stmt, new object[] { "Id", result, "archivalId", archivalId, "sharingType", str4, "ItemId", result2, "Language", lang, "Version", version, "FieldId", fieldid, "Value", val, "Created", created, "Updated", updated });
+                        this.DataApi.Execute(stmt, new object[] { "Id", rowId, "archivalId", archivalId, "sharingType", sharingType, "ItemId", itemId, "Language", lang, "Version", version, "FieldId", fieldid, "Value", val, "Created", created, "Updated", updated });
                     }
                 }
                 foreach (var bval in bvals)
@@ -1160,19 +1160,19 @@ namespace Sitecore.ChangesTracker.Archiving
 
         private void ArchiveBlobs(Guid archivalId, string value)
         {
-            var sqls = new SqlStatement();
-            sqls.Select = "SELECT {0}Id{1}, {0}Index{1}, {0}Data{1}, {0}Created{1}";
-            sqls.From = "from {0}blobs{1}";
-            sqls.Where = "where {0}blobid{1}={2}blobid{3}";
-            sqls.AddParameter("blobid", new Guid(value));
-            using (var rdrbs = this._dataApi.CreateReader(sqls.Sql, sqls.GetParameters()))
+            var select = new SqlStatement();
+            select.Select = "SELECT {0}Id{1}, {0}Index{1}, {0}Data{1}, {0}Created{1}";
+            select.From = "from {0}blobs{1}";
+            select.Where = "where {0}blobid{1}={2}blobid{3}";
+            select.AddParameter("blobid", new Guid(value));
+            using (var reader = this._dataApi.CreateReader(select.Sql, select.GetParameters()))
             {
-                while (rdrbs.Read())
+                while (reader.Read())
                 {
-                    var guid = this._dataApi.GetGuid(0, rdrbs);
-                    var index = this._dataApi.GetInt(1, rdrbs);
-                    var data = rdrbs.InnerReader.GetValue(2) as byte[];
-                    var created = this._dataApi.GetDateTime(3, rdrbs);
+                    var guid = this._dataApi.GetGuid(0, reader);
+                    var index = this._dataApi.GetInt(1, reader);
+                    var data = reader.InnerReader.GetValue(2) as byte[];
+                    var created = this._dataApi.GetDateTime(3, reader);
                     var stmt = new SqlStatement();
                     stmt.Select = "insert into {0}blobs{1} ({0}id{1}, {0}BlobId{1}, {0}Index{1}, {0}Data{1}, {0}Created{1}, {0}ArchivalId{1}) ";
                     stmt.From = "values ({2}id{3}, {2}blobid{3}, {2}index{3}, {2}data{3}, {2}created{3}, {2}archivalid{3})";
@@ -1199,10 +1199,10 @@ namespace Sitecore.ChangesTracker.Archiving
 
         private void ArchiveItemDataExternal(Item item, Guid archivalId)
         {
-            string str = "SELECT {0}ID{1}, {0}Name{1}, {0}TemplateID{1}, {0}MasterID{1}, {0}ParentID{1}, {0}Created{1}, {0}Updated{1}" +
+            string statement = "SELECT {0}ID{1}, {0}Name{1}, {0}TemplateID{1}, {0}MasterID{1}, {0}ParentID{1}, {0}Created{1}, {0}Updated{1}" +
                          " FROM {0}Items{1} WHERE {0}ID{1} = {2}itemId{3}";
             var reader
-                = this._dataApi.CreateReader(str, new object[] { "itemId", item.ID.ToGuid() });
+                = this._dataApi.CreateReader(statement, new object[] { "itemId", item.ID.ToGuid() });
             using (reader)
             {
                 var transaction = this.DataApi.CreateTransaction();

@@ -51,11 +51,11 @@ namespace Sitecore.ChangesTracker.Archiving
             SkipItem(item.ID.ToString());
         }
 
-        public static void SkipItem(string Id)
+        public static void SkipItem(string id)
         {
             // Adding an ID stops later archiving of that item, as long as the entry remains in the
             // limited dictionary.
-            itemsToSkip.Add(Id, DateTime.Now);
+            itemsToSkip.Add(id, DateTime.Now);
         }
 
         public static void ArchiveItem(Item item, string info, out Guid archivalId)

@@ -35,22 +35,22 @@ namespace Sitecore.ChangesTracker.Caching
         {
             RemoveRecord(template.ID);
 
-            Template[] des = template.GetDescendants();
+            Template[] descendants = template.GetDescendants();
 
-            foreach (Template t in des)
+            foreach (Template t in descendants)
             {
                 RemoveRecord(t.ID);
             }
         }
 
-        public void RemoveRecord(ID TemplateId)
+        public void RemoveRecord(ID templateId)
         {
-            this.InnerCache.Remove(TemplateId);
+            this.InnerCache.Remove(templateId);
         }
 
-        public int? GetRecord(ID TemplateId)
+        public int? GetRecord(ID templateId)
         {
-            string s = this.InnerCache.GetValue(TemplateId) as string;
+            string s = this.InnerCache.GetValue(templateId) as string;
 
             // A missing or empty record returns null, meaning the hash must be computed again.
             if (!string.IsNullOrEmpty(s))

@@ -19,7 +19,7 @@ namespace Sitecore.ChangesTracker.Tasks
             Assert.ArgumentNotNullOrEmpty(daysToKeep, "DaysToKeep"); 
 
             // A value that is not a number throws here, when the task is created.
-            this.daystokeep = Convert.ToInt32(daysToKeep);
+            this.daysToKeep = Convert.ToInt32(daysToKeep);
         }
 
         public void Run()
@@ -29,7 +29,7 @@ namespace Sitecore.ChangesTracker.Tasks
             ArchiveQuery query = new ArchiveQuery();
             // Sets the cutoff: with 30 days kept, entries archived up to today minus 30 days are
             // matched for removal.
-            query.ArchiveDateEnd = DateTime.Today.AddDays(-daystokeep);
+            query.ArchiveDateEnd = DateTime.Today.AddDays(-daysToKeep);
 
             // Cleans all databases.
             foreach (var db in Factory.GetDatabases())
@@ -42,7 +42,7 @@ namespace Sitecore.ChangesTracker.Tasks
 
         }
 
-        private int daystokeep = 0;
+        private int daysToKeep = 0;
 
     }
 }
