@@ -65,16 +65,16 @@ namespace Sitecore.ChangesTracker.Commands
             {
                 int i = result.IndexOf(')');
 
-                string Parameters = "item=" + context.Parameters["arc_id"] + ",archivename=" + context.Parameters["archivename"];
+                string parameters = "item=" + context.Parameters["arc_id"] + ",archivename=" + context.Parameters["archivename"];
 
                 if (i > 0)
                 {
-                    result = result.Insert(i, "," + Parameters);
+                    result = result.Insert(i, "," + parameters);
                 }
                 else
                 {
                     // With no ")" found the whole click is replaced by the argument list alone.
-                    result = "(" + Parameters + ")";
+                    result = "(" + parameters + ")";
 
                 }
             }
@@ -118,19 +118,19 @@ namespace Sitecore.ChangesTracker.Commands
                     }
 
 
-                    int total = 0;
+                    int failures = 0;
                     // Comma-separated list of change point GUIDs; a malformed one makes new Guid
                     // throw outside the try.
-                    ListString fails = new ListString(args.Parameters["item"]);
-                    foreach (string id in fails)
+                    ListString ids = new ListString(args.Parameters["item"]);
+                    foreach (string id in ids)
                     {
-                        Guid sitecoreId = new Guid(id);
+                        Guid archivalId = new Guid(id);
                         try
                         {
                             // "force" is set only in the first pass, for changed templates or
                             // template change points.
-                            archive.RestoreItem(sitecoreId, args.Parameters["force"] == "1");
-                            Log.Audit(this, "Restore: archive: {0}, id: {1}", new string[] { archive.Name, sitecoreId.ToString() });
+                            archive.RestoreItem(archivalId, args.Parameters["force"] == "1");
+                            Log.Audit(this, "Restore: archive: {0}, id: {1}", new string[] { archive.Name, archivalId.ToString() });
                         }
                         catch (TemplateChangedException ex)
                         {
@@ -140,14 +140,14 @@ namespace Sitecore.ChangesTracker.Commands
                         }
                         catch (Exception ex)
                         {
-                            total++;
+                            failures++;
                             Log.Error(string.Format("Restore: failed to restore: {0}, error: {1}", id, ex.Message), this);
                         }
                     }
 
-                    if (total > 0)
+                    if (failures > 0)
                     {
-                        SheerResponse.Alert(Translate.Text("{0} items could not be restored because of either security permissions or errors.", total), new string[0]);
+                        SheerResponse.Alert(Translate.Text("{0} items could not be restored because of either security permissions or errors.", failures), new string[0]);
 
                     }
                     if (args.Parameters["close"] == "1")
@@ -172,8 +172,8 @@ namespace Sitecore.ChangesTracker.Commands
 
                 foreach (string itemId in itemIDs)
                 {
-                    var sitecoreId = new Guid(itemId);
-                    var item = archive.GetSingleEntry(sitecoreId);
+                    var archivalId = new Guid(itemId);
+                    var item = archive.GetSingleEntry(archivalId);
 
                     if (item == null)
                     {

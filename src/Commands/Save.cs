@@ -25,34 +25,34 @@ namespace Sitecore.ChangesTracker.Commands
             if (String.IsNullOrEmpty(rootItemId))
             {
                 
-                ItemUri _uri = ItemUri.Parse(HttpUtility.UrlDecode(HttpContext.Current.Request.Form["__CurrentItem"]));
-                rootItemId = _uri.ItemID.ToString();
+                ItemUri uri = ItemUri.Parse(HttpUtility.UrlDecode(HttpContext.Current.Request.Form["__CurrentItem"]));
+                rootItemId = uri.ItemID.ToString();
                 
             }
 
             if (!String.IsNullOrEmpty(rootItemId))
             {
-                ID resID1 = null;
+                ID id = null;
                 // An id that does not parse skips tracking without an error.
-                if (ID.TryParse(rootItemId, out resID1))
+                if (ID.TryParse(rootItemId, out id))
                 {
-                    Sitecore.Data.Templates.Template Templateitem = Sitecore.Data.Managers.TemplateManager.GetTemplate(resID1, Sitecore.Context.ContentDatabase);
+                    Sitecore.Data.Templates.Template template = Sitecore.Data.Managers.TemplateManager.GetTemplate(id, Sitecore.Context.ContentDatabase);
                     // The id may belong to a field, section or similar part of a template rather
                     // than the template itself; the owning template is then found and tracked
                     // instead.
-                    if (Templateitem == null)
+                    if (template == null)
                     {
-                        Sitecore.Data.Items.Item Itemitem = Sitecore.Client.ContentDatabase.GetItem(resID1);
-                        if (TemplateManager.IsTemplatePart(Itemitem))
+                        Sitecore.Data.Items.Item item = Sitecore.Client.ContentDatabase.GetItem(id);
+                        if (TemplateManager.IsTemplatePart(item))
                         {
-                            Itemitem = TemplateTracker.FindTemplate(Itemitem);
-                            Templateitem = TemplateManager.GetTemplate(Itemitem.ID, Itemitem.Database);
+                            item = TemplateTracker.FindTemplate(item);
+                            template = TemplateManager.GetTemplate(item.ID, item.Database);
                         }
                     }
                     // Items that are neither templates nor template parts are not tracked.
-                    if (Templateitem != null)
+                    if (template != null)
                     {
-                        TemplateTracker.TrackTemplate(Templateitem);
+                        TemplateTracker.TrackTemplate(template);
                     }
                 }
             }

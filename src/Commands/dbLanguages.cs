@@ -22,17 +22,17 @@ namespace Sitecore.ChangesTracker.Commands {
             Assert.ArgumentNotNull(context, "context");
             Assert.ArgumentNotNull(header, "header");
             
-            var queryString = context.Parameters["arc_lang_db"];
-            if (!string.IsNullOrEmpty(queryString)) {
-                var language = Language.Parse(queryString);
-                var theCulture = language.CultureInfo;
+            var languageName = context.Parameters["arc_lang_db"];
+            if (!string.IsNullOrEmpty(languageName)) {
+                var language = Language.Parse(languageName);
+                var culture = language.CultureInfo;
                 // Neutral cultures are swapped for a specific one built from the same name before
                 // reading the English name.
-                if (theCulture.IsNeutralCulture)
+                if (culture.IsNeutralCulture)
                 {
-                    theCulture = Language.CreateSpecificCulture(theCulture.Name);
+                    culture = Language.CreateSpecificCulture(culture.Name);
                 }
-                var result = theCulture.EnglishName;
+                var result = culture.EnglishName;
                 // Cuts the name at the first "(", so "English (United States)" becomes "English";
                 // a "(" at position 0 is left in place.
                 if (result.IndexOf("(") > 0) result = StringUtil.Left(result, result.IndexOf("(")).Trim();
@@ -49,9 +49,9 @@ namespace Sitecore.ChangesTracker.Commands {
             Assert.ArgumentNotNull(context, "context");
             Assert.ArgumentNotNullOrEmpty(icon, "icon");
 
-            var queryString = context.Parameters["arc_lang_db"];
-            if (!string.IsNullOrEmpty(queryString)) {
-                var iconValue = LanguageService.GetIcon(Language.Parse(queryString), Context.ContentDatabase);
+            var languageName = context.Parameters["arc_lang_db"];
+            if (!string.IsNullOrEmpty(languageName)) {
+                var iconValue = LanguageService.GetIcon(Language.Parse(languageName), Context.ContentDatabase);
                 if (!string.IsNullOrEmpty(iconValue)) return iconValue;
             }
             return base.GetIcon(context, icon);
