@@ -70,15 +70,15 @@ namespace Sitecore.ChangesTracker.UI
         TrackViewState();
       }
       EnsureChildControls();
-      string text = ViewState["ContinuationKey"] as string;
-      if (string.IsNullOrEmpty(text))
+      string continuationKey = ViewState["ContinuationKey"] as string;
+      if (string.IsNullOrEmpty(continuationKey))
       {
         // A new key is made only once per page instance; postbacks reuse it so the continuation
         // stays registered under the same key.
-        text = Sitecore.Data.ID.NewID.ToShortID().ToString();
-        ViewState["ContinuationKey"] = text;
+        continuationKey = Sitecore.Data.ID.NewID.ToShortID().ToString();
+        ViewState["ContinuationKey"] = continuationKey;
       }
-      ContinuationManager.Register(text, this);
+      ContinuationManager.Register(continuationKey, this);
     }
 
     /// <summary>

@@ -295,10 +295,10 @@ namespace Sitecore.ChangesTracker.UI
       get
       {
         // The registry value is a URL-style list of section names mapped to flags.
-        UrlString str = new UrlString(Registry.GetString("/Current_User/Content Editor/Sections/Collapsed"));
-        string str2 = str["QuickInfo"];
+        UrlString collapsed = new UrlString(Registry.GetString("/Current_User/Content Editor/Sections/Collapsed"));
+        string flag = collapsed["QuickInfo"];
         // A missing flag counts as collapsed, as does "1".
-        return ((string.IsNullOrEmpty(str2) || (str2 == "1")));
+        return ((string.IsNullOrEmpty(flag) || (flag == "1")));
       }
     }
   }

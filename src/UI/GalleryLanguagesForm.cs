@@ -54,9 +54,7 @@ namespace Sitecore.ChangesTracker.UI
       // and closing the gallery.
       if (message.Name != "event:click")
       {
-        string name;
-
-        switch (name = message.Name)
+        switch (message.Name)
         {
             case "compare:set_db":
                 Web.WebUtil.SetSessionValue("arc_lang_db", message.Arguments["language"]);
@@ -123,15 +121,15 @@ namespace Sitecore.ChangesTracker.UI
         {
           // The archived side's languages come from a "|"-separated session string, e.g.
           // "en|de-DE" gives two options; an empty string gives none.
-          string text = Web.WebUtil.GetSessionString("languages");
-          if (!string.IsNullOrEmpty(text))
+          string languages = Web.WebUtil.GetSessionString("languages");
+          if (!string.IsNullOrEmpty(languages))
           {
-            foreach (string text2 in text.Split(new char[]
+            foreach (string language in languages.Split(new char[]
             {
               '|'
             }))
             {
-              this.BuildOption(command, Language.Parse(text2), view);
+              this.BuildOption(command, Language.Parse(language), view);
             }
           }
           Context.ClientPage.AddControl(Options, new MenuLine());

@@ -95,40 +95,40 @@ namespace Sitecore.ChangesTracker.UI
         }
 
 
-        private void BuildVersionsList(string command, string CurrentVersion, string currentLanguage, string UpdatedBy, DateTime Updated, string Version)
+        private void BuildVersionsList(string command, string currentVersion, string currentLanguage, string updatedBy, DateTime updated, string version)
         {
-            XmlControl version = ControlFactory.GetControl("Gallery.Versions.Option") as XmlControl;
-            Assert.IsNotNull(version, typeof(XmlControl), "Xml Control \"{0}\" not found", new object[] { "Gallery.Versions.Option" });
-            Context.ClientPage.AddControl(Versions, version);
+            XmlControl option = ControlFactory.GetControl("Gallery.Versions.Option") as XmlControl;
+            Assert.IsNotNull(option, typeof(XmlControl), "Xml Control \"{0}\" not found", new object[] { "Gallery.Versions.Option" });
+            Context.ClientPage.AddControl(Versions, option);
             CultureInfo culture = Context.User.Profile.Culture;
             // DateTime.MinValue is the fallback for an unparsable date and shows as "[Not set]".
-            string text = (Updated == DateTime.MinValue) ? Translate.Text("[Not set]") : DateUtil.FormatShortDateTime(Updated, culture);
-            string text2 = (UpdatedBy.Length == 0) ? "-" : UpdatedBy;
-            string VersionFull = Version + ".";
+            string date = (updated == DateTime.MinValue) ? Translate.Text("[Not set]") : DateUtil.FormatShortDateTime(updated, culture);
+            string user = (updatedBy.Length == 0) ? "-" : updatedBy;
+            string number = version + ".";
             // Versions are compared as strings, so "3" and "03" count as different and the
             // highlight is missed.
-            if (Version == CurrentVersion) VersionFull = "<div style=\"border:1px solid #8f99b5;background:#d9eafc;padding:2px 6px 2px 6px\">" + VersionFull + "</div>";
-            else VersionFull = "<div style=\"padding:3px 7px 3px 7px\">" + VersionFull + "</div>";
-            version["Number"] = VersionFull;
+            if (version == currentVersion) number = "<div style=\"border:1px solid #8f99b5;background:#d9eafc;padding:2px 6px 2px 6px\">" + number + "</div>";
+            else number = "<div style=\"padding:3px 7px 3px 7px\">" + number + "</div>";
+            option["Number"] = number;
 
-            version["Header"] = Translate.Text("Modified <b>{0}</b> by <b>{1}</b>.", new object[] { text, text2 });
+            option["Header"] = Translate.Text("Modified <b>{0}</b> by <b>{1}</b>.", new object[] { date, user });
             // Produces for example compare:set_cp(language=en,version=3); the arguments are read
             // back by name in HandleMessage.
-            version["Click"] = string.Format(command + "(language={0},version={1})", currentLanguage, Version);
+            option["Click"] = string.Format(command + "(language={0},version={1})", currentLanguage, version);
         }
 
         // Gets the last edited version of the history.
         private string GetLatestVersion(StringList versions)
         {
-            int VerMax = 0;
+            int maxVersion = 0;
             // Reads only the first value of each triple. An empty list returns "0", and a version
             // that is not a number makes Convert.ToInt32 throw.
             for (int i = 0; i < versions.Count - 2; i = i + 3)
             {
                 int curVer = Convert.ToInt32(versions[i]);
-                if (curVer > VerMax) VerMax = curVer;
+                if (curVer > maxVersion) maxVersion = curVer;
             }
-            return VerMax.ToString();
+            return maxVersion.ToString();
         }
 
 
@@ -161,12 +161,12 @@ namespace Sitecore.ChangesTracker.UI
 
         private static Item GetCurrentItem()
         {
-            string IDString = WebUtil.GetSessionString("itm_id");
-            string IDLang = WebUtil.GetSessionString("arc_lang_db");
-            Language lang = string.IsNullOrEmpty(IDLang) ? Context.ContentLanguage : Language.Parse(IDLang);
+            string itemId = WebUtil.GetSessionString("itm_id");
+            string languageName = WebUtil.GetSessionString("arc_lang_db");
+            Language lang = string.IsNullOrEmpty(languageName) ? Context.ContentLanguage : Language.Parse(languageName);
             // A missing session version falls back to "0".
             Sitecore.Data.Version version = Sitecore.Data.Version.Parse(WebUtil.GetSessionString("arc_ver_db") ?? "0");
-            return Context.ContentDatabase.Items[IDString, lang, version];
+            return Context.ContentDatabase.Items[itemId, lang, version];
         }
 
     }

@@ -196,10 +196,9 @@ namespace Sitecore.ChangesTracker.UI {
     }
 
     /// <summary>
-    /// Control takes the archived column and ControlArchived takes the current one, despite the
-    /// names. Either item is set, or item is null and fieldId names a current field.
+    /// Either item is set, or item is null and fieldId names a current field.
     /// </summary>
-    private void BuildField(Border Control, Border ControlArchived, ArchivedItem item, ID fieldId = null) {
+    private void BuildField(Border archivedColumn, Border currentColumn, ArchivedItem item, ID fieldId = null) {
       Border borderArchived = new Border {Attributes = {}};
       Border border = new Border {Attributes = {}};
 
@@ -341,8 +340,8 @@ namespace Sitecore.ChangesTracker.UI {
 
       // Each field adds one row to both columns, which keeps the archived and current rows lined
       // up.
-      ControlArchived.Controls.Add(border);
-      Control.Controls.Add(borderArchived);
+      currentColumn.Controls.Add(border);
+      archivedColumn.Controls.Add(borderArchived);
     }
 
 
