@@ -49,12 +49,12 @@ namespace Sitecore.ChangesTracker.UI
         string archiveId = WebUtil.GetQueryString("arc_id");
         // Session fallbacks match GetCommandContext and the gallery, so both sides show the
         // content language at version 0 until one is picked.
-        string dbLangNode = WebUtil.GetSessionString("arc_lang_db", Sitecore.Context.ContentLanguage.Name);
-        string dbVerNode = WebUtil.GetSessionString("arc_ver_db", "0");
-        string cpLangNode = WebUtil.GetSessionString("arc_lang_cp", Sitecore.Context.ContentLanguage.Name);
-        string cpVerNode = WebUtil.GetSessionString("arc_ver_cp", "0");
-        var comparerEventArgs = new ComparerEventArgs(new ViewItemInfo(dbLangNode, Convert.ToInt32(dbVerNode)),
-          new ViewItemInfo(cpLangNode, Convert.ToInt32(cpVerNode)), new Guid(archiveId));
+        string dbLanguage = WebUtil.GetSessionString("arc_lang_db", Sitecore.Context.ContentLanguage.Name);
+        string dbVersion = WebUtil.GetSessionString("arc_ver_db", "0");
+        string cpLanguage = WebUtil.GetSessionString("arc_lang_cp", Sitecore.Context.ContentLanguage.Name);
+        string cpVersion = WebUtil.GetSessionString("arc_ver_cp", "0");
+        var comparerEventArgs = new ComparerEventArgs(new ViewItemInfo(dbLanguage, Convert.ToInt32(dbVersion)),
+          new ViewItemInfo(cpLanguage, Convert.ToInt32(cpVersion)), new Guid(archiveId));
         Sitecore.Reflection.ReflectionUtil.CallMethod(CodeBeside, "OnPreRendered", true,
                                                       true, comparerEventArgs);
       }
